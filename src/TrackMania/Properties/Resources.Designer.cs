@@ -1,0 +1,46 @@
+namespace TrackMania.Properties
+{
+	using System;
+	using System.ComponentModel;
+	using System.Globalization;
+	using System.Resources;
+
+	[System.Diagnostics.DebuggerNonUserCode]
+	[System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
+	internal class Resources
+	{
+		private static ResourceManager resourceMan;
+		private static CultureInfo resourceCulture;
+
+		internal Resources()
+		{
+		}
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static ResourceManager ResourceManager
+		{
+			get
+			{
+				if (Object.ReferenceEquals(resourceMan, null))
+				{
+					ResourceManager manager = new ResourceManager("TrackMania.Properties.Resources", typeof(Resources).Assembly);
+					resourceMan = manager;
+				}
+				return resourceMan;
+			}
+		}
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static CultureInfo Culture
+		{
+			get
+			{
+				return resourceCulture;
+			}
+			set
+			{
+				resourceCulture = value;
+			}
+		}
+	}
+}
