@@ -67,7 +67,7 @@ public class CBotDriver: CDriver
         mGuide.Advance(new TTime(), mMinTargetDistance, GetCar().GetPosition().mY);
 
         // Set minimap icon
-        CScene scene = CEngine.GetScene((int)ESceneType.GUI);
+        CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
         mMinimapIcon = scene.CreateSprite(@"gui\textures\MinimapBot", null);
         mMinimapIcon.SetRenderOrder(115);
     }
@@ -137,7 +137,7 @@ public class CBotDriver: CDriver
         {
             // With no danger the bot sometimes moves to LANE1; lower skill makes this more likely,
             // see TimeToMakeMistake.
-            mGuide.SetLane((TimeToMakeMistake() == true ? CBotGuide.ELane.LANE1 : CBotGuide.ELane.CURRENT));
+            mGuide.SetLane((TimeToMakeMistake() == true ? CBotGuide.ELane.OVERTAKING : CBotGuide.ELane.CURRENT));
         }
     }
     private void AdvanceTarget(TTime elapsed)

@@ -15,6 +15,16 @@ using Framework.Gui;
 /// </summary>
 public class CGameModeMenu : CWindow
 {
+	/// <summary>
+	/// Championship categories, in the order the profile stores their trophies and points.
+	/// </summary>
+	public enum ECategory { BEGINNER, ADVANCED, PRO }
+
+	/// <summary>
+	/// Trophy positions: NONE (no trophy), then the podium places; POS_END counts them.
+	/// </summary>
+	public enum EPositions { NONE, FIRST, SECOND, THIRD, POS_END }
+
 	//===========================================================================================
 	// PRIVATE DATA
 	//===========================================================================================
@@ -29,7 +39,7 @@ public class CGameModeMenu : CWindow
 	//===========================================================================================
 	//===========================================================================================
     public CGameModeMenu(string name, Rectangle rect, int renderOrder) :
-    base(name, rect, CEngine.GetScene((int)(CGameInfo.EType.DEFAULT)), renderOrder, true)
+    base(name, rect, CEngine.GetScene((int)(ESceneId.MAIN)), renderOrder, true)
 	{
 
 	}

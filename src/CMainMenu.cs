@@ -6,6 +6,7 @@ using Framework.Audio;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
+using CEngine = Framework.Gfx.CEngine;
 
 //
 //	CMainMenu

@@ -437,7 +437,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
     {
         // open the pause dialog if Xbox config needs this action
         // and the game is started
-        if (mRace.GetState() != CRace.EState.CREATED)
+        if (mRace.GetState() != CRace.EState.LOADING)
         {
             OnPause();
         }
@@ -608,15 +608,15 @@ public class CRaceWindow : CWindow, IMessageReceiver
     
     private void EnableInputs(bool enable)
     {
-        CReader.First().EnableGroup(TAction.EGroup.GROUP2, enable);
+        CReader.First().EnableGroup(TAction.EGroup.GAME, enable);
         CReader.First().EnableMouseCentering(enable);
 
         // The second reader is enabled only in split screen, and gets both groups, while the first
         // reader gets only GROUP2.
         if (mRaceParams.mType == CRace.EType.SPLITSCREEN)
         {
-            CReader.Second().EnableGroup(TAction.EGroup.GROUP1, enable);
-            CReader.Second().EnableGroup(TAction.EGroup.GROUP2, enable);
+            CReader.Second().EnableGroup(TAction.EGroup.MENU, enable);
+            CReader.Second().EnableGroup(TAction.EGroup.GAME, enable);
         }
     }
 
@@ -636,7 +636,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
         // although the Restart option is hidden for online clients in OnOpen.
         if (CSession.Global().IsHost())
         {
-            CMessage msg = new CMessage((int)CMessageCode.TCode.RESTART_RACE, true, true, false);
+            CMessage msg = new CMessage((int)EMessage.RESTART_RACE, true, true, false);
             CSession.Global().SendMessage(msg);
         }
     }
@@ -645,14 +645,14 @@ public class CRaceWindow : CWindow, IMessageReceiver
     {
         if (CSession.Global().IsHost())
         {
-            CMessage msg = new CMessage((int)CMessageCode.TCode.QUIT_RACE, true, true, false);
+            CMessage msg = new CMessage((int)EMessage.QUIT_RACE, true, true, false);
             CSession.Global().SendMessage(msg);
         }
         else
         {
             // A non-host does not end the session for everyone; it sends its own message instead,
             // and only the host's QUIT_RACE closes the other players' windows.
-            CMessage msg = new CMessage((int)CMessageCode.TCode.SET_TIME_TRIAL_RANKING, true, true, true);
+            CMessage msg = new CMessage((int)EMessage.PLAYER_LEFT_RACE, true, true, true);
             CSession.Global().SendMessage(msg);
         }
     }
@@ -662,13 +662,13 @@ public class CRaceWindow : CWindow, IMessageReceiver
     {
         switch (msg.GetCode())
         {
-            case (int)CMessageCode.TCode.RESTART_RACE:
+            case (int)EMessage.RESTART_RACE:
                 // The host's restart runs the same path here; SendRestartRaceMsg does nothing on a
                 // non-host, so the message is not echoed back.
                 OnRestartRace();
                 break;
 
-            case (int)CMessageCode.TCode.QUIT_RACE:
+            case (int)EMessage.QUIT_RACE:
                 // The pause dialog and the results window are closed first so none stays open
                 // after this window closes.
                 CWindowManager.CloseWindow("PauseDialog");

@@ -6,6 +6,7 @@ using Framework.Audio;
 using Framework.Online;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using CEngine = Framework.Gfx.CEngine;
 
 //
 //	CSessionsWindow

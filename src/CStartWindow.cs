@@ -8,6 +8,7 @@ using Framework.Gfx;
 using Framework.Gui;
 using Framework.Input;
 using Framework.Online;
+using CEngine = Framework.Gfx.CEngine;
 
 /// <summary>
 /// Start screen state machine: waits for a player or a signed-in gamer, then resolves profile and
