@@ -20,7 +20,7 @@ public class CCarPreviewWindow : CWindow {
     string mEnvMap;
     string mFlagTexture;
 
-    public CCarPreviewWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CLayers.FRONTEND3D), renderOrder, true) {
+    public CCarPreviewWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true) {
         mUpdateCount = 0;
 
         mCamera = null;
@@ -100,13 +100,13 @@ public class CCarPreviewWindow : CWindow {
         mUpdateCount = 0;
 
         // The in-game scene is enabled only while this window is open and disabled again on close.
-        CEngine.GetScene(CLayers.INGAME3D).Enable(true);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).Enable(true);
 
         InitCamera();
     }
 
     protected override void OnClose() {
-        CEngine.GetScene(CLayers.INGAME3D).Enable(false);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).Enable(false);
 
         EndCamera();
         EndCar();
@@ -115,7 +115,7 @@ public class CCarPreviewWindow : CWindow {
     protected override void OnUpdate(TTime elapsed) {
         mUpdateCount++;
 
-        SetBackgroundFromRenderTarget(CEngine.GetScene(CLayers.INGAME3D));
+        SetBackgroundFromRenderTarget(CEngine.GetScene((int)ESceneId.CAR_PREVIEW));
 
         // The car is created only after more than two updates, not in OnOpen.
         if (mCarModel == null && mUpdateCount > 2) {
@@ -124,7 +124,7 @@ public class CCarPreviewWindow : CWindow {
     }
 
     void InitCamera() {
-        mCamera = CEngine.GetScene(CLayers.INGAME3D).CreateCamera(CCamera.Id.MAIN, CCamera.EMode.PERSPECTIVE, 0.1f, 100.0f, 20.0f);
+        mCamera = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateCamera((int)ECameraId.CAR_PREVIEW, CCamera.EMode.PERSPECTIVE, 0.1f, 100.0f, 20.0f);
         // 16:9 aspect ratio.
         mCamera.SetAspectRatio(1.7777777777777777778f);
         // Scaled position is (0, 2.34, 7.2).
@@ -135,7 +135,7 @@ public class CCarPreviewWindow : CWindow {
     void InitCar() {
         CCarDatabase.TRecord record = CDatabaseManager.GetCarDB().GetRecord(mCarName);
 
-        mCarModel = CEngine.GetScene(CLayers.INGAME3D).CreateModel(record.mModelName);
+        mCarModel = CEngine.GetScene((int)ESceneId.CAR_PREVIEW).CreateModel(record.mModelName);
 
         CMesh shadow1 = mCarModel.GetMesh("shadow1");
         if (shadow1 != null) {
@@ -183,10 +183,10 @@ public class CCarPreviewWindow : CWindow {
     }
 
     void EndCamera() {
-        CEngine.GetScene(CLayers.INGAME3D).DestroyCamera(ref mCamera);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyCamera(ref mCamera);
     }
     void EndCar() {
-        CEngine.GetScene(CLayers.INGAME3D).DestroyModel(ref mCarModel);
+        CEngine.GetScene((int)ESceneId.CAR_PREVIEW).DestroyModel(ref mCarModel);
     }
 
     public bool CarAvailableInDemo() {

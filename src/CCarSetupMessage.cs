@@ -18,12 +18,12 @@ public class CCarSetupMessage : CMessage
     private AvatarDescription mAvatarDesc;
 
     public CCarSetupMessage()
-        : base((int)CMessage.EType.CAR_SETUP, true, true, true)
+        : base((int)EMessage.CAR_SETUP, true, true, true)
     {
     }
 
     public CCarSetupMessage(string carName, TColor color, string flag, AvatarDescription avatar)
-        : base((int)CMessage.EType.CAR_SETUP, true, true, true)
+        : base((int)EMessage.CAR_SETUP, true, true, true)
     {
         mCarName = carName;
         mColor = color;

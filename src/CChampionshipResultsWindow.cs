@@ -19,7 +19,7 @@ public class CChampionshipResultsWindow : CWindow
 	//===========================================================================================
 	//===========================================================================================
     public CChampionshipResultsWindow(string name, Rectangle rect, int renderOrder) : 
-    base(name, rect, CEngine.GetScene((int)(CGameInfo.EType.DEFAULT)), renderOrder, true)
+    base(name, rect, CEngine.GetScene((int)(ESceneId.MAIN)), renderOrder, true)
 	{
 	}
 

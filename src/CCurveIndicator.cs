@@ -18,7 +18,7 @@ public class CCurveIndicator
         mMaxTime = new TTime( 1500 );
         mLastSectionIndex = -1;
 
-        CScene scene = CEngine.GetScene( (int)StaticDefs.SceneId.GUI );
+        CScene scene = CEngine.GetScene( (int)ESceneId.MAIN );
         mSprites[0] = scene.CreateSprite( "gui\\textures\\CurveWideRight", null );
         mSprites[1] = scene.CreateSprite( "gui\\textures\\Curve90Right", null );
         mSprites[2] = scene.CreateSprite( "gui\\textures\\CurveClosedRight", null );
@@ -86,7 +86,7 @@ public class CCurveIndicator
         for ( int i = 0; i < mSprites.Length; ++i )
         {
             if ( mSprites[i] != null )
-                CEngine.GetScene( (int)StaticDefs.SceneId.GUI ).DestroySprite( ref mSprites[i] );
+                CEngine.GetScene( (int)ESceneId.MAIN ).DestroySprite( ref mSprites[i] );
         }
     }
 

@@ -33,7 +33,7 @@ public class CFreeCamera : CEntity
     : base (entityId)
   {
     // Near plane 0.5 and far plane 3000 bound what is drawn; 45 is passed as the field of view.
-    mCamera = CEngine.GetScene (CEngine.ESceneDraw.B3D).CreateCamera (cameraId, CCamera.EMode.PERSPECTIVE, 0.5f, 3000.0f, 45);
+    mCamera = CEngine.GetScene ((int)ESceneId.MAIN).CreateCamera (cameraId, CCamera.EMode.PERSPECTIVE, 0.5f, 3000.0f, 45);
     mCamera.SetPosition (pos);
 
     // Register input callbacks
@@ -82,7 +82,7 @@ public class CFreeCamera : CEntity
     if (mCamera != null)
     {
       // Passed by ref, so DestroyCamera can null mCamera and guard against a repeated release.
-      CEngine.GetScene (CEngine.ESceneDraw.B3D).DestroyCamera (ref mCamera);
+      CEngine.GetScene ((int)ESceneId.MAIN).DestroyCamera (ref mCamera);
       reader.ClearGroup (TAction.EGroup.CAMERA);
     }
   }
@@ -104,7 +104,7 @@ public class CFreeCamera : CEntity
   {
     // Ignores input unless this camera is the scene's first camera, so other cameras are not moved
     // by the same bindings.
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       if (action.mDevice == EDevice.KEYBOARD)
         mCamera.MoveForward (mMoveDist);
@@ -115,7 +115,7 @@ public class CFreeCamera : CEntity
 
   private void OnBackwardAction (TAction action)
   {
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       // For analog input the sign comes from mAnalogY itself, so the same formula as forward is
       // used.
@@ -128,7 +128,7 @@ public class CFreeCamera : CEntity
 
   private void OnStrafeLeftAction (TAction action)
   {
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       // Stick left gives a negative mAnalogX, so no sign flip is applied here, unlike the keyboard
       // path.
@@ -141,7 +141,7 @@ public class CFreeCamera : CEntity
 
   private void OnStrafeRightAction (TAction action)
   {
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       if (action.mDevice == EDevice.KEYBOARD)
         mCamera.Strafe (mMoveDist);
@@ -152,7 +152,7 @@ public class CFreeCamera : CEntity
 
   private void OnMoveUpAction (TAction action)
   {
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       // Triggers report their value through mAnalogX here, not mAnalogY.
       if (action.mDevice == EDevice.KEYBOARD)
@@ -164,7 +164,7 @@ public class CFreeCamera : CEntity
 
   private void OnMoveDownAction (TAction action)
   {
-    if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
     {
       // Down negates the trigger value, because a trigger reading is not negative the way a stick
       // direction can be.
@@ -184,7 +184,7 @@ public class CFreeCamera : CEntity
     if (action.mDevice == EDevice.MOUSE)
       mCamera.IncRotation (new TAngle3 (action.mMouseMoveX * -0.15f * mRotSpeed, action.mMouseMoveY * 0.1f * mRotSpeed,
                                         0, true));
-    else if (CEngine.GetScene (CEngine.ESceneDraw.B3D).GetFirstCameraId () == mCamera.GetId())
+    else if (CEngine.GetScene ((int)ESceneId.MAIN).GetFirstCameraId () == mCamera.GetId())
       mCamera.IncRotation (new TAngle3 (action.mAnalogX * -mRotSpeed, action.mAnalogY * -mRotSpeed, 0, true));
   }
 }

@@ -58,9 +58,9 @@ public class CGridLights
         int screenHeight = CEngine.GetScreenHeight();
 
         // Create sprites
-        mLight1 = CEngine.GetScene((int)ESceneType.GUI).CreateSprite(mBlackTexture, null);
-        mLight2 = CEngine.GetScene((int)ESceneType.GUI).CreateSprite(mBlackTexture, null);
-        mLight3 = CEngine.GetScene((int)ESceneType.GUI).CreateSprite(mBlackTexture, null);
+        mLight1 = CEngine.GetScene((int)ESceneId.MAIN).CreateSprite(mBlackTexture, null);
+        mLight2 = CEngine.GetScene((int)ESceneId.MAIN).CreateSprite(mBlackTexture, null);
+        mLight3 = CEngine.GetScene((int)ESceneId.MAIN).CreateSprite(mBlackTexture, null);
         mLight1.SetRenderOrder(190);
         mLight2.SetRenderOrder(190);
         mLight3.SetRenderOrder(190);
@@ -99,15 +99,15 @@ public class CGridLights
     {
         if (mLight1 != null)
         {
-            CEngine.GetScene((int)ESceneType.GUI).DestroySprite(ref mLight1);
+            CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mLight1);
         }
         if (mLight2 != null)
         {
-            CEngine.GetScene((int)ESceneType.GUI).DestroySprite(ref mLight2);
+            CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mLight2);
         }
         if (mLight3 != null)
         {
-            CEngine.GetScene((int)ESceneType.GUI).DestroySprite(ref mLight3);
+            CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mLight3);
         }
     }
     public void Update(TTime elapsed)

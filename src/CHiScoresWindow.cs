@@ -30,7 +30,7 @@ public class CHiScoresWindow: CWindow
     /// Methods
     /// </summary>
     public CHiScoresWindow(string name, Rectangle rect, int renderOrder) :
-        base(name, rect, CEngine.GetScene((int)ESceneType.GUI), renderOrder, true)
+        base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
     {
         mDefaultColor = new TColor(0.74509805f, 0.74509805f, 0.0f);
         mSpecialColor = new TColor(0.000000f, 0.9411765f, 0.000000f);

@@ -41,7 +41,7 @@ public class CHumanDriver : CDriver
         mTrackGuide = param.mTrackGuide;
         mWrongWayCounter = 0;
 
-        CScene scene = CEngine.GetScene( (int)StaticDefs.SceneId.GUI );
+        CScene scene = CEngine.GetScene( (int)ESceneId.MAIN );
         // The primary player's icon draws at order 120, above the other player's icon at 115, so
         // the primary icon stays on top where they overlap.
         if ( mPrimaryController )
@@ -368,7 +368,7 @@ public class CHumanDriver : CDriver
     // change camera action
     private void OnChangeCamera( TAction action )
     {
-        CScene scene = CEngine.GetScene( (int)StaticDefs.SceneId.GUI );
+        CScene scene = CEngine.GetScene( (int)ESceneId.MAIN );
         // Any look-around offset is cleared before switching, so the new camera does not start
         // turned.
         OnResetLookAround( new TAction() );

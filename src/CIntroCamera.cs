@@ -9,7 +9,7 @@ public class CIntroCamera : CEntity {
     public CIntroCamera(int entityId, int cameraId, TVector3 target, CCameraDatabase.TRecord record, 
         TAngle startAngle, TAngle sunAngleXZ, CShader bloomShader, int orbitDurationSeconds) : base(entityId) {
 
-        mCamera = CEngine.GetScene(CLayers.FRONTEND3D).CreateCamera(cameraId, CCamera.EMode.PERSPECTIVE, record.mNearPlane, record.mFarPlane, record.mFov);
+        mCamera = CEngine.GetScene((int)ESceneId.MAIN).CreateCamera(cameraId, CCamera.EMode.PERSPECTIVE, record.mNearPlane, record.mFarPlane, record.mFov);
         mRecord = record;
         mStartAngle = startAngle;
         mSunAngle = sunAngleXZ;
@@ -23,7 +23,7 @@ public class CIntroCamera : CEntity {
 
     public void Release() {
         if (mCamera != null) {
-            CEngine.GetScene(CLayers.FRONTEND3D).DestroyCamera(ref mCamera);
+            CEngine.GetScene((int)ESceneId.MAIN).DestroyCamera(ref mCamera);
         }
 
         mBloomShader = null;
@@ -62,7 +62,7 @@ public class CIntroCamera : CEntity {
     void UpdateBloom() {
         // Only the scene's first camera drives bloom, so several intro cameras do not fight over
         // the shader.
-        if (mBloomShader != null && mCamera.GetId() == CEngine.GetScene(CLayers.FRONTEND3D).GetFirstCameraId()) {
+        if (mBloomShader != null && mCamera.GetId() == CEngine.GetScene((int)ESceneId.MAIN).GetFirstCameraId()) {
 
             TAngle shortest = TAngle.GetShortestDistance(mCamera.GetRotation().mYaw, mSunAngle);
             float angleDegs = CMathUtils.Abs(shortest.ToDegrees(false));

@@ -36,7 +36,7 @@ public class CLobbyWindow : CWindow, IMessageReceiver
     /// Methods
     /// </summary>
     public CLobbyWindow(string name, Rectangle rect, int renderOrder) :
-        base(name, rect, CEngine.GetScene((int)ESceneType.GUI), renderOrder, true)
+        base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
     {
         // Create list of available tracks
         mAvailableTracks = CDatabaseManager.GetTrackDB().GetTrackNames(true);

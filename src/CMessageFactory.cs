@@ -12,9 +12,9 @@ public class CMessageFactory : IMessageFactory
 	{ 
 		switch (code)
 		{
-			case (int)CMain.EMsgType.SET_RACE:        return new CRaceSetupMessage();
-			case (int)CMain.EMsgType.SET_CAR:         return new CCarSetupMessage();
-			case (int)CMain.EMsgType.UPDATE_POS:      return new CCarPositionMessage();
+			case (int)EMessage.RACE_SETUP:            return new CRaceSetupMessage();
+			case (int)EMessage.CAR_SETUP:             return new CCarSetupMessage();
+			case (int)EMessage.CAR_POSITION:          return new CCarPositionMessage();
 			default:                                  return new CMessage(code, reliable, inOrder, dispatchToSender);
 		}
 	}

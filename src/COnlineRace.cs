@@ -175,7 +175,7 @@ public class COnlineRace : CRace, IMessageReceiver
             if (AreAllRemoteDriversReady())
             {
                 // Synchronize countdown state.
-                CSession.Global().SendMessage(new CMessage((int)CMessage.EType.START_RACE, true, true, false));
+                CSession.Global().SendMessage(new CMessage((int)EMessage.START_RACE, true, true, false));
 
                 mState = EState.COUNTDOWN;
             }
@@ -186,7 +186,7 @@ public class COnlineRace : CRace, IMessageReceiver
             if (mUpdateCount > 60)
             {
                 mUpdateCount = 0;
-                CSession.Global().SendMessage(new CMessage((int)CMessage.EType.READY_TO_RACE, true, true, true)); // Send it reliably to the host; other clients will see this too.
+                CSession.Global().SendMessage(new CMessage((int)EMessage.READY_TO_RACE, true, true, true)); // Send it reliably to the host; other clients will see this too.
             }
         }
     }
@@ -210,10 +210,10 @@ public class COnlineRace : CRace, IMessageReceiver
 
     public void OnMessage(CMessage msg, CPlayer player)
     {
-        CMessage.EType id = (CMessage.EType)msg.GetCode();
+        EMessage id = (EMessage)msg.GetCode();
         switch (id)
         {
-            case CMessage.EType.START_RACE:
+            case EMessage.START_RACE:
                 mState = EState.COUNTDOWN;
                 break;
         }

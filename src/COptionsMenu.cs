@@ -10,7 +10,7 @@ using CMusicPlayer = Framework.Audio.CMusicPlayer;
 /// reads speed and vibration settings through the static getters below.
 /// </summary>
 public class COptionsMenu : CWindow {
-    public COptionsMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CLayers.FRONTEND3D), renderOrder, true) { }
+    public COptionsMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true) { }
     public static CWindow Create(string name, Rectangle rect, int renderOrder) {
         return new COptionsMenu(name, rect, renderOrder);
     }

@@ -614,7 +614,7 @@ public class CRace
 
                 CChaseCamera.EViewport viewport = CChaseCamera.EViewport.FULLSCREEN;
                 if (splitScreen)
-                    viewport = (i == 0 ? CChaseCamera.EViewport.TOP : CChaseCamera.EViewport.BOTTOM);
+                    viewport = (i == 0 ? CChaseCamera.EViewport.TOPHALF : CChaseCamera.EViewport.BOTTOMHALF);
 
 
                 // near chase-cam

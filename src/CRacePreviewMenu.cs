@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.GamerServices;
 /// to a purchase prompt.
 /// </summary>
 public class CRacePreviewMenu : CWindow {
-    public CRacePreviewMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(CLayers.FRONTEND3D), renderOrder, true) {
+    public CRacePreviewMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true) {
         mSelectedTrack = null;
         mSelectedLaps = 2;
         mAvailableTracks = CDatabaseManager.GetTrackDB().GetTrackNames(true);

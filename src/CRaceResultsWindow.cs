@@ -17,7 +17,7 @@ using Framework.Text;
 public class CRaceResultsWindow : CWindow
 {
   public CRaceResultsWindow (string name, Rectangle rect, int renderOrder)
-    : base (name, rect, CEngine.GetScene (CEngine.ESceneDraw.B3D), renderOrder, true)
+    : base (name, rect, CEngine.GetScene ((int)ESceneId.MAIN), renderOrder, true)
   {
   }
 

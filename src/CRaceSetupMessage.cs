@@ -4,12 +4,12 @@ using Framework.Online;
 /// Network message carrying the chosen track, direction and lap count.
 /// </summary>
 public class CRaceSetupMessage : CMessage {
-    public CRaceSetupMessage() : base((int)TMessageT.RACE_SETUP, true, true, false) {
+    public CRaceSetupMessage() : base((int)EMessage.RACE_SETUP, true, true, false) {
         mTrackName = null;
         mReverse = false;
         mNumLaps = 0;
     }
-    public CRaceSetupMessage(string trackName, bool reverse, int numLaps) : base((int)TMessageT.RACE_SETUP, true, true, false) {
+    public CRaceSetupMessage(string trackName, bool reverse, int numLaps) : base((int)EMessage.RACE_SETUP, true, true, false) {
         mTrackName = trackName;
         mReverse = reverse;
         mNumLaps = numLaps;

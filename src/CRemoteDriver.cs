@@ -104,17 +104,17 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 	{
 		switch (msg.GetCode())
 		{
-			case CMessage.EType.READY_TO_RACE:
+			case (int)EMessage.READY_TO_RACE:
 			{
 				mReadyToRace = true;
 				break;
 			}
-			case CMessage.EType.CAR_POSITION:
+			case (int)EMessage.CAR_POSITION:
 			{
 				OnCarPositionMsg(msg as CCarPositionMessage);
 				break;
 			}
-			case CMessage.EType.LEAVE_ROOM:
+			case (int)EMessage.PLAYER_LEFT_RACE:
 			{
 				if (player != null)
 				{

@@ -93,7 +93,7 @@ public class CTrack
 	public void BeginConstruction( TParams param, out int steps )
 	{
 		// Get all scenes
-		CScene gfxTrackScene = CEngine.GetScene(CEngine.ESceneType.TRACK);
+		CScene gfxTrackScene = CEngine.GetScene((int)ESceneId.MAIN);
 
         TRoadParams road;
         road.mSpline = mSpline;
@@ -354,7 +354,7 @@ public class CTrack
 
 
 		// Create the mesh
-		CScene gfxTrackScene = CEngine.GetScene(CEngine.ESceneType.TRACK);
+		CScene gfxTrackScene = CEngine.GetScene((int)ESceneId.MAIN);
 		// One instanced batch holds every wall piece on both sides.
 		CEditMesh gfxRoadWallMesh = gfxTrackScene.CreateMeshBatch( trackParam.mTrackData.mRoadWallModel, 
 			meshPos, meshRot, null, false, null, 0.0f );

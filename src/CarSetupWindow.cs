@@ -112,8 +112,8 @@ public class CCarSetupWindow : CWindow
 		// to the second; OnClose reverses it.
 		if (!mPrimaryPlayer && CPlatform.IsXbox())
 		{
-			CReader.First().EnableGroup(TAction.EGroup.Restart, false);
-			CReader.Second().EnableGroup(TAction.EGroup.Restart, true);
+			CReader.First().EnableGroup(TAction.EGroup.MENU, false);
+			CReader.Second().EnableGroup(TAction.EGroup.MENU, true);
 		}
 
 		// The local player counts as not ready while choosing and becomes ready again on close.
@@ -148,8 +148,8 @@ public class CCarSetupWindow : CWindow
 	{
 		if (!mPrimaryPlayer && CPlatform.IsXbox())
 		{
-			CReader.First().EnableGroup(TAction.EGroup.Restart, true);
-			CReader.Second().EnableGroup(TAction.EGroup.Restart, false);
+			CReader.First().EnableGroup(TAction.EGroup.MENU, true);
+			CReader.Second().EnableGroup(TAction.EGroup.MENU, false);
 		}
 
 		CSession.Global().NotifyLocalPlayerReady(true);

@@ -144,7 +144,7 @@ public class Game1 : Game
         param.mType = CScene.ERenderTargetType.Color;
         param.mUseDepthBuffer = true;
 	    param.mAntiAlias = CPlatform.IsXbox();
-        Framework.Gfx.CEngine.GetScene(Framework.Gfx.CEngine.EScene.R3D).SetRenderTarget(param); 
+        Framework.Gfx.CEngine.GetScene((int)ESceneId.CAR_PREVIEW).SetRenderTarget(param); 
 
         // 1024x128
         CScene.TRenderTargetParams smallParam;
@@ -154,10 +154,10 @@ public class Game1 : Game
         smallParam.mType = CScene.ERenderTargetType.Color;
         smallParam.mUseDepthBuffer = true;
         smallParam.mAntiAlias = CPlatform.IsXbox();
-        Framework.Gfx.CEngine.GetScene(Framework.Gfx.CEngine.EScene.R3DSMALL).SetRenderTarget(smallParam);
+        Framework.Gfx.CEngine.GetScene((int)ESceneId.CROWD).SetRenderTarget(smallParam);
 
         // Set HUD scene parameters
-        CScene hudScene = Framework.Gfx.CEngine.GetScene(Framework.Gfx.CEngine.EScene.R2D);
+        CScene hudScene = Framework.Gfx.CEngine.GetScene((int)ESceneId.MAIN);
         hudScene.Enable(true);
     }
 
