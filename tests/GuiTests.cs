@@ -16,6 +16,12 @@ public class GuiTests
         public void Close() { CloseThis(); }
     }
 
+    public GuiTests()
+    {
+        // Menu sounds play through the audio engine, which a game run earlier in the test run may have left without content.
+        CWindowManager.EnableSounds(false);
+    }
+
     /// <summary>Writes the layout under the program folder and loads it by a backslash path.</summary>
     static CWindow Load(string name, string xml)
     {
