@@ -68,7 +68,17 @@ public class CChampionshipOverWindow : CWindow
 
     public override void OnAccept()
     {
-        base.OnAccept();
+        // With saving enabled the trophies and scores are saved first; OnSaveTrophiesResult closes
+        // the window.
+        if (CProfileManager.Global().CanGetProfile() && CProfileManager.Global().GetProfile().IsSavingEnabled())
+        {
+            CWindowManager.SetDialogCallback("SaveTrophiesDialog", OnSaveTrophiesResult);
+            CWindowManager.OpenWindow("SaveTrophiesDialog");
+        }
+        else
+        {
+            base.OnAccept();
+        }
     }
 
 

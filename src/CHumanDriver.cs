@@ -56,9 +56,9 @@ public class CHumanDriver : CDriver
         }
         mInputReader = reader;
 
-        // The Xbox path binds only pad buttons and every other platform binds only keys, so a PC
-        // build never reads a pad here.
-        if ( CPlatform.IsXbox() )
+        // The Xbox path, and the second split-screen player (gamepad two), bind pad buttons;
+        // the first player on other platforms binds keys.
+        if ( CPlatform.IsXbox() || !primaryController )
         {
             reader.RegisterGamePadAction( TAction.EGroup.GAME, TAction.EDescriptor.ANALOG_X, Buttons.RightTrigger, OnAccelerateAnalog );
             // Trigger release goes to the digital handler, which sees a non-HELD descriptor and

@@ -111,6 +111,7 @@ public class CLobbyWindow : CWindow, IMessageReceiver
             sp.SetChangeValueCallback(OnTrackSelection);
             // Spinner values are track indices, 0 to count - 1.
             sp.SetMaxValue(mAvailableTracks.Size() - 1);
+            OnTrackSelection(sp.GetValue());
         }
         sp = GetSpinner("NumLaps", "NumLapsSpinner");
         if (sp != null)

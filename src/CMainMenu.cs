@@ -26,6 +26,8 @@ public class CMainMenu : CWindow
 	{
 		SetAcceptCallback("Play", new Callback(OnPlayGame));
 		SetAcceptCallback("Options", new Callback(OnOptionsMenu));
+		SetAcceptCallback("HiScores", new Callback(OnHiScoresWindow));
+		SetAcceptCallback("Trophies", new Callback(OnTrophiesWindow));
 		SetAcceptCallback("Unlock", new Callback(OnUnlockGame));
 		SetAcceptCallback("Credits", new Callback(OnCreditsWindow));
 		SetAcceptCallback("Exit", new Callback(OnExitGame));
@@ -74,6 +76,14 @@ public class CMainMenu : CWindow
 
 	private void OnConfirmSignIn() {
 		Guide.ShowSignIn(1, true);
+	}
+
+	private void OnHiScoresWindow() {
+		CWindowManager.OpenWindow("HiScoresWindow");
+	}
+
+	private void OnTrophiesWindow() {
+		CWindowManager.OpenWindow("TrophiesWindow");
 	}
 
 	private void OnCreditsWindow() {

@@ -655,8 +655,7 @@ public class CRace
     }
     
     /// <summary>
-    /// Releases the free camera and player one's intro, near chase, far chase and front cameras
-    /// (ids 7, 0, 1, 3 and 5).
+    /// Releases the free camera and each player's intro, near chase, far chase and front cameras.
     /// </summary>
     private void EndCameras()
     {
@@ -688,6 +687,17 @@ public class CRace
         CWorld.RemoveEntity(5);
         if (chaseCam != null) {
             chaseCam.Release();
+        }
+
+        // Player two's cameras in split screen: chase ids 2, 4 and 6, intro id 8.
+        for (int id = 2; id <= 8; id += 2) {
+            CEntity camera = CWorld.GetEntity(id);
+            CWorld.RemoveEntity(id);
+            if (camera is CChaseCamera) {
+                (camera as CChaseCamera).Release();
+            } else if (camera is CIntroCamera) {
+                (camera as CIntroCamera).Release();
+            }
         }
     }
 

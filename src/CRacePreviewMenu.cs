@@ -89,8 +89,8 @@ public class CRacePreviewMenu : CWindow {
 
             race.mAutomaticGearbox = GetGearboxIsAutomatic();
             race.mCarSetup = GetCarSetupIndex();
-            // Split-screen races always use 99 laps regardless of the spinner.
-            race.mLaps = (race.mType == CRace.EType.SPLITSCREEN) ? 99 : mSelectedLaps;
+            // Practice (lap count hidden) always uses 99 laps regardless of the spinner.
+            race.mLaps = (race.mType == CRace.EType.PRACTICE) ? 99 : mSelectedLaps;
 
             CWindow revWin = GetChild("ReverseTrack");
             if (revWin != null) {

@@ -102,6 +102,7 @@ public class CStartWindow : CWindow
 								// Load these once so that other classes don't have to know about CProfileManager
 								CProfileManager.Global().GetProfile().LoadPreferences();
 								CProfileManager.Global().GetProfile().LoadScores();
+								CProfileManager.Global().GetProfile().LoadTrophies();
 								
 								COptionsMenu.ApplyProfilePreferences();
 

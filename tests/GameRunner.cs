@@ -6,9 +6,10 @@ using Xunit;
 
 /// <summary>
 /// Runs Game1 as Program does, a frame at a time (headless under xvfb-run). One game per test run:
-/// tests that need it join the "Game" collection and get this runner.
+/// tests that need it join the "Game" collection and get this runner. The game is not disposed: that
+/// would shut MonoGame's sound down for the tests that run after it.
 /// </summary>
-public sealed class CGameRunner : IDisposable
+public sealed class CGameRunner
 {
     public readonly Game1 mGame = new Game1();
     private bool mStarted;
@@ -29,11 +30,6 @@ public sealed class CGameRunner : IDisposable
             }
         }
         return false;
-    }
-
-    public void Dispose()
-    {
-        mGame.Dispose();
     }
 }
 

@@ -68,7 +68,7 @@ namespace Framework.Gui
             return w != null ? w.GetChild(child) : null;
         }
 
-        /// <summary>Opens a closed window on top of the others; an open one stays as it is.</summary>
+        /// <summary>Opens a closed window on top of the others (below open dialogs: they stay modal); an open one stays as it is.</summary>
         public static void OpenWindow(string name)
         {
             CWindow w = GetWindow(name);
@@ -76,7 +76,11 @@ namespace Framework.Gui
                 return;
             }
             w.mOpen = true;
-            mOpen.Add(w);
+            int at = mOpen.Count;
+            while (!(w is CDialog) && at > 0 && mOpen[at - 1] is CDialog) {
+                at--;
+            }
+            mOpen.Insert(at, w);
             w.DoOpen();
             if (w.mOpen) {
                 w.ResetFocusOnOpen();
