@@ -44,6 +44,8 @@ public class CRacePreviewMenu : CWindow {
             change.SetChangeValueCallback(new CSpinner.ChangeValueCallback(OnTrackSelection));
             // Spinner range matches the track list, which is read once at construction.
             change.SetMaxValue(mAvailableTracks.Size() - 1);
+            // The spinner keeps its track between opens: select it, with its preview and lock.
+            OnTrackSelection(change.GetValue());
         }
 
         CSpinner laps = GetSpinner("NumLaps", "NumLapsSpinner");

@@ -13,7 +13,7 @@ using Xunit;
 /// as Game1.ActiveUpdate runs them (reader poll and dispatch, then the window manager).
 /// </summary>
 [Collection("Game")]
-public class RaceTests
+public class RaceTests : System.IDisposable
 {
     private readonly CGameRunner mRunner;
     private CCheckPointList mCheckPoints;
@@ -21,6 +21,13 @@ public class RaceTests
     public RaceTests(CGameRunner runner)
     {
         mRunner = runner;
+    }
+
+    /// <summary>Ends the race and leaves the game at the main menu.</summary>
+    public void Dispose()
+    {
+        CWindowManager.CloseAllWindows();
+        CWindowManager.OpenWindow("MainMenu");
     }
 
     private static bool IsOpen(string name) { return CWindowManager.GetWindow(name).mOpen; }
@@ -107,7 +114,7 @@ public class RaceTests
         TVector3 grid = human.GetCar().GetPosition();
         Assert.True(human.GetCar().GetLinearVelocity() < 1.0f);
         Assert.Equal(-1, human.GetLapCount());
-        // Up held for two seconds: the car speeds up along the track and crosses the start line
+        // Up held for three seconds: the car speeds up along the track and crosses the start line
         // in front of the grid, which starts lap 0 without completing one.
         Frames(() => false, 180, () => new[] { Keys.Up });
         Assert.True(human.GetCar().GetLinearVelocity() > 8.0f);
