@@ -56,6 +56,9 @@ public class CRacePreviewMenu : CWindow {
             bool isFinite = (race.mType == CRace.EType.CHAMPIONSHIP || race.mType == CRace.EType.RALLY);
             // Championship and rally races require at least 2 laps; other types allow 0.
             laps.SetMinValue(isFinite ? 2 : 0);
+            // The spinner starts on the laps the game mode set in the race parameters.
+            laps.SetValue(race.mLaps);
+            OnNumLapsSelection(laps.GetValue());
         }
     }
 

@@ -133,13 +133,13 @@ public class RaceTests : System.IDisposable
         for (int id = 200; CWorld.GetEntity(id) is CDriver; id++) {
             drivers.Add(CWorld.GetEntity(id) as CDriver);
         }
-        // The human in the middle of the grid plus every category-0 bot, two laps (the preview's default).
+        // The human in the middle of the grid plus every category-0 bot, four laps (the single race's default).
         Assert.Equal(8, drivers.Count);
         Assert.Same(human, drivers[4]);
         Assert.True(Frames(() => IsOpen("RaceResultsWindow"), 9000, () => Pilot(human, 3, 55.0f)));
         foreach (CDriver driver in drivers) {
             Assert.Equal(CDriver.EState.FINISHED, driver.GetState());
-            Assert.Equal(2, driver.GetLapCount());
+            Assert.Equal(4, driver.GetLapCount());
         }
         // Each line names a driver with no better time than the line above (equal times may come in either order).
         int best = 0;
