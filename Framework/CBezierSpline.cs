@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -42,7 +41,6 @@ namespace Framework
             mPoints.Add(start.Lerp(end, 1.0f / 3)); mPoints.Add(start.Lerp(end, 2.0f / 3)); mPoints.Add(end);
             mStraight.Add(true);
         }
-        public TVector3 GetEndPoint() { return mPoints[mPoints.Count - 1]; }
 
         /// <summary>Rebuilds the arc length tables.</summary>
         public void ComputeLengths()

@@ -57,11 +57,11 @@ namespace Framework
             return s == null ? 0 : int.Parse(s, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>"true"/"false" or "1"/"0"; defaultValue when missing.</summary>
+        /// <summary>"true"/"false"; defaultValue when missing.</summary>
         protected bool GetBoolAttrib(string name, bool defaultValue)
         {
             string s = GetStringAttrib(name);
-            return s == null ? defaultValue : (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase));
+            return s == null ? defaultValue : s == "true";
         }
 
         private float[] GetFloats(string name, int count)
@@ -69,7 +69,7 @@ namespace Framework
             float[] v = new float[count];
             string s = GetStringAttrib(name);
             if (s != null) {
-                string[] parts = s.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = s.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < count && i < parts.Length; i++) {
                     v[i] = float.Parse(parts[i], CultureInfo.InvariantCulture);
                 }
@@ -77,15 +77,11 @@ namespace Framework
             return v;
         }
 
-        /// <summary>"r,g,b" or "r,g,b,a", 0..1 floats; alpha 1 when omitted.</summary>
+        /// <summary>"r,g,b", 0..1 floats; alpha 1.</summary>
         protected TColor GetColorAttrib(string name)
         {
-            string s = GetStringAttrib(name);
-            float[] v = GetFloats(name, 4);
-            if (s != null && s.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Length < 4) {
-                v[3] = 1;
-            }
-            return new TColor(v[0], v[1], v[2], v[3]);
+            float[] v = GetFloats(name, 3);
+            return new TColor(v[0], v[1], v[2]);
         }
 
         /// <summary>"x,y,z".</summary>

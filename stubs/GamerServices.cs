@@ -109,8 +109,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public class SignedOutEventArgs : EventArgs
     {
-        public SignedOutEventArgs(SignedInGamer gamer) { Gamer = gamer; }
-        public SignedInGamer Gamer { get; private set; }
+        public SignedInGamer Gamer { get; }
     }
 
     /// <summary>The system guide: licence state, marketplace, sign-in and the storage device selector.</summary>

@@ -13,7 +13,6 @@ namespace Framework.Gfx
         private static GraphicsDevice mDevice;
         private static CScene[] mScenes;
         private static SpriteBatch mSpriteBatch;
-        private static bool[] mFrameRateCounter;
 
         /// <summary>Picks the device settings before the device exists: a depth-stencil buffer, no MSAA.</summary>
         public static void SelectVideoMode(PresentationParameters pp, GraphicsAdapter adapter)
@@ -27,7 +26,6 @@ namespace Framework.Gfx
             mDevice = device;
             mSpriteBatch = new SpriteBatch(device);
             mScenes = new CScene[numScenes];
-            mFrameRateCounter = new bool[numScenes];
             for (int i = 0; i < numScenes; i++) {
                 mScenes[i] = new CScene(device, content);
             }
@@ -40,7 +38,7 @@ namespace Framework.Gfx
         public static float GetAspectRatio() { return (float)GetScreenWidth() / GetScreenHeight(); }
 
         /// <summary>The frame-rate counter of a scene (nothing in the game turns one on).</summary>
-        public static void DisableFrameRateCounter(int scene) { mFrameRateCounter[scene] = false; }
+        public static void DisableFrameRateCounter(int scene) { }
 
         /// <summary>Renders the enabled scenes in id order: 0 and 1 into their targets, then 2, which samples them.</summary>
         public static void Render(TTime elapsed)

@@ -17,7 +17,6 @@ namespace Framework.Gfx
         private TVector3 mPosition;
         private int mDestWidth, mDestHeight;
         private float mScale = 1.0f;
-        private Rectangle? mSource;
         private TColor mColor = new TColor(1.0f);
         private bool mEnabled = true, mFlip, mBorder;
         private int mRenderOrder;
@@ -44,9 +43,7 @@ namespace Framework.Gfx
         public void SetTexture(string texture) { mTexture = mScene.LoadTexture(texture); }
         /// <summary>Any texture, e.g. CScene.GetRenderTarget() of scene 0.</summary>
         public void SetTexture(Texture2D texture) { mTexture = texture; }
-        /// <summary>Part of the texture to draw (null = all of it).</summary>
-        public void SetSourceRectangle(Rectangle? source) { mSource = source; }
-        /// <summary>Size on screen in pixels; 0 = the texture's (source rectangle's) size.</summary>
+        /// <summary>Size on screen in pixels; 0 = the texture's size.</summary>
         public void SetDestWidth(int w) { mDestWidth = w; }
         public void SetDestHeight(int h) { mDestHeight = h; }
         public int GetTextureWidth() { return mTexture.Width; }
@@ -55,7 +52,6 @@ namespace Framework.Gfx
         /// <summary>Text: a dark one-pixel outline.</summary>
         public void SetBorder(bool on) { mBorder = on; }
         public void SetText(string text) { mText = text; }
-        public string GetText() { return mText; }
         /// <summary>Text: scale of the font.</summary>
         public void SetScale(float scale) { mScale = scale; }
 
@@ -65,14 +61,14 @@ namespace Framework.Gfx
             if (mFont != null) {
                 return (int)System.Math.Ceiling(mFont.MeasureString(mText).X * mScale);
             }
-            return mDestWidth > 0 ? mDestWidth : (mSource.HasValue ? mSource.Value.Width : mTexture.Width);
+            return mDestWidth > 0 ? mDestWidth : mTexture.Width;
         }
         public int GetHeight()
         {
             if (mFont != null) {
                 return (int)System.Math.Ceiling(mFont.MeasureString(mText).Y * mScale);
             }
-            return mDestHeight > 0 ? mDestHeight : (mSource.HasValue ? mSource.Value.Height : mTexture.Height);
+            return mDestHeight > 0 ? mDestHeight : mTexture.Height;
         }
 
         internal void Draw(SpriteBatch batch)
@@ -94,7 +90,7 @@ namespace Framework.Gfx
                 }
                 batch.DrawString(mFont, mText, pos, color, 0, origin, mScale, fx, 0);
             } else if (mTexture != null) {
-                batch.Draw(mTexture, new Rectangle((int)pos.X, (int)pos.Y, GetWidth(), GetHeight()), mSource, color, 0, Vector2.Zero, fx, 0);
+                batch.Draw(mTexture, new Rectangle((int)pos.X, (int)pos.Y, GetWidth(), GetHeight()), null, color, 0, Vector2.Zero, fx, 0);
             }
         }
     }

@@ -5,8 +5,6 @@ using System.Xml;
 using Microsoft.Xna.Framework;
 using Framework.Gfx;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
-
 namespace Framework.Gui
 {
     /// <summary>Builds a window (or child element) of a registered class from its layout name and rect.</summary>

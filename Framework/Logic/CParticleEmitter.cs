@@ -1,11 +1,8 @@
-using System.Collections.Generic;
-
 namespace Framework.Logic
 {
     /// <summary>
-    /// Particle emitter entity (car smoke): while enabled it spawns particles around its two
-    /// emission points, lets them fall by mGravity and drops them after mParticleDuration seconds.
-    /// It draws nothing; a renderer may read mParams and mParticles.
+    /// Particle emitter entity (car smoke): its parameters, two emission points and whether it
+    /// emits. Drawing particles belongs to the 3D renderer stand-in, so it draws nothing.
     /// </summary>
     public class CParticleEmitter : CEntity
     {
@@ -24,20 +21,10 @@ namespace Framework.Logic
             public int mSceneId;
         }
 
-        /// <summary>A live particle: position and age in seconds.</summary>
-        internal struct TParticle
-        {
-            public TVector3 mPosition;
-            public float mAge;
-        }
-
-        internal readonly List<TParticle> mParticles = new List<TParticle>();
         internal TParams mParams;
         private bool mEnabled;
         private TVector3 mPosition1;
         private TVector3 mPosition2;
-        private float mToSpawn;
-        private readonly System.Random mRandom = new System.Random();
 
         public CParticleEmitter(int id, TParams param)
             : base(id)
@@ -45,7 +32,7 @@ namespace Framework.Logic
             mParams = param;
         }
 
-        /// <summary>Starts or stops emitting; live particles finish their lives either way.</summary>
+        /// <summary>Starts or stops emitting.</summary>
         public void Enable(bool enable)
         {
             mEnabled = enable;
@@ -64,38 +51,6 @@ namespace Framework.Logic
         public void Release()
         {
             mEnabled = false;
-            mParticles.Clear();
-        }
-
-        public override void Update(TTime elapsed)
-        {
-            base.Update(elapsed);
-            float secs = elapsed.ToFloatSeconds();
-            for (int i = mParticles.Count - 1; i >= 0; i--) {
-                TParticle p = mParticles[i];
-                p.mAge += secs;
-                p.mPosition.mY -= mParams.mGravity * secs;
-                if (p.mAge >= mParams.mParticleDuration) {
-                    mParticles.RemoveAt(i);
-                } else {
-                    mParticles[i] = p;
-                }
-            }
-            if (!mEnabled) {
-                mToSpawn = 0.0f;
-                return;
-            }
-            // Spawns alternate between the two points, each within mRadius of it.
-            for (mToSpawn += mParams.mParticlesPerSecond * secs; mToSpawn >= 1.0f; mToSpawn -= 1.0f) {
-                if (mParticles.Count >= mParams.mMaxParticles) {
-                    mToSpawn = 0.0f;
-                    break;
-                }
-                TParticle p = new TParticle();
-                p.mPosition = (mParticles.Count % 2 == 0 ? mPosition1 : mPosition2)
-                    + new TVector3((float)mRandom.NextDouble() - 0.5f, 0.0f, (float)mRandom.NextDouble() - 0.5f) * (2.0f * mParams.mRadius);
-                mParticles.Add(p);
-            }
         }
     }
 }

@@ -1,5 +1,3 @@
-using Framework;
-
 namespace Framework.Online
 {
     /// <summary>Gets the messages that reach a player it is attached to.</summary>
