@@ -82,6 +82,7 @@ public class CChampionshipWindow : CWindow
 
 		// Setup what we are to do on cancel
 		CWindowManager.SetAcceptCallback("QuitChampionshipDialog", new CWindow.Callback(OnConfirmQuitChampionship));
+		CWindowManager.SetAcceptCallback("QuitRallyDialog", new CWindow.Callback(OnConfirmQuitChampionship));
 		CWindowManager.SetAcceptCallback("SaveProgressDialog", new CWindow.Callback(OnConfirmSaveProgress));
 		CWindowManager.SetCancelCallback("SaveProgressDialog", new CWindow.Callback(OnCancelSaveProgress));
 		CWindowManager.SetAcceptCallback("ContinueSavedGameDialog", new CWindow.Callback(OnContinueSavedGame));
@@ -121,7 +122,7 @@ public class CChampionshipWindow : CWindow
 		CWindowManager.SetCloseCallback("RallyResultsWindow", null);
 		CWindowManager.SetCancelCallback("RacePreviewMenu", null);
 		CWindowManager.SetAcceptCallback("QuitChampionshipDialog", null);
-		CWindowManager.SetDialogCallback("QuitRallyDialog", null);
+		CWindowManager.SetAcceptCallback("QuitRallyDialog", null);
 		CWindowManager.SetCloseCallback("ChampionshipOverWindow", null);
 	}
 

@@ -228,14 +228,14 @@ public class CChaseCamera : CEntity
 
             float bloomScale = CMathUtils.Abs(directionFromSun.ToDegrees());
 
+            if (mInverted)
+            {
+                bloomScale = 180.0f - bloomScale;
+            }
+
             // Bloom is at full strength when facing within 45 degrees of the sun; e.g. 22.5
             // degrees gives a scale of 0.5 and an intensity of 2.0.
             bloomScale = CMathUtils.Clamp(bloomScale * 4.0f / 180.0f, 0.0f, 1.0f);
-
-            if (mInverted)
-            {
-                bloomScale = 1 - bloomScale;
-            }
             mBloomShader.SetBloomIntensity(CMathUtils.Lerp(1.0f, 3.0f, 1 - bloomScale));
         }
     }

@@ -496,7 +496,7 @@ public class CDriver : CEntity
 		{
           mState = EState.FINISHED;
 
-          // Estimate current lap time based on remaining percent distance
+          // Estimate current lap time based on the percent of the lap completed
           float pct = GetCurrentLapPercentCompleted();
           // The lower bound stops the division below from blowing up when the car has barely
           // started the lap.
@@ -526,9 +526,9 @@ public class CDriver : CEntity
 		
 		// Calculate intra-check point completion percent
 		float dist = (mNextCheckPoint.GetPos(0.0f) - mCarPos).Length();
-		// Distance to the next checkpoint as a fraction of the checkpoint spacing, clamped to 0..3
-		// and scaled to 0..1.
-		float checkPct = CMathUtils.Clamp(dist / GetDistBetweenCheckPoints(), 0.0f, 3.0f) / 3.0f;
+		// Distance covered towards the next checkpoint: the remaining distance as a fraction of the
+		// checkpoint spacing, clamped to 0..3 and scaled to 0..1, taken from 1.
+		float checkPct = 1.0f - CMathUtils.Clamp(dist / GetDistBetweenCheckPoints(), 0.0f, 3.0f) / 3.0f;
 		
 		if (mNextCheckPoint.GetIndex() == 0)
 		{
@@ -662,6 +662,7 @@ public class CDriver : CEntity
 	protected struct TRewindFrame
 	{	
 		public int					mLapCount;
+		public float				mRaceDistance;
 		public TTime				mCurrentLapTime;
 		public TTime				mBestLapTime;
 		public TTime				mTotalRaceTime;
@@ -678,6 +679,7 @@ public class CDriver : CEntity
 		public TRewindFrame(CDriver driver)
 		{
 			mLapCount = driver.mLapCount;
+			mRaceDistance = driver.mRaceDistance;
 			mCurrentLapTime = driver.mCurrentLapTime;
 			mBestLapTime = driver.mBestLapTime;
 			mTotalRaceTime = driver.mTotalRaceTime;
@@ -749,6 +751,7 @@ public class CDriver : CEntity
 	protected virtual void UpdateFromPreviousState(TRewindFrame frame)
 	{
 		mLapCount = frame.mLapCount;
+		mRaceDistance = frame.mRaceDistance;
 		mCurrentLapTime = frame.mCurrentLapTime;
 		mBestLapTime = frame.mBestLapTime;
 		mTotalRaceTime = frame.mTotalRaceTime;
@@ -756,6 +759,7 @@ public class CDriver : CEntity
 		mNextCheckPoint = mParams.mCheckPointList.GetCheckPoint(frame.mNextCheckPointIndex);
 		mCheckPointAhead = mParams.mCheckPointList.GetCheckPoint(frame.mCheckPointAheadIndex);
 		mCheckPointBehind = mParams.mCheckPointList.GetCheckPoint(frame.mCheckPointBehindIndex);
+		CalcRoadBorders();
 		
 		mState = frame.mDriverState;
 		GetCar().SetState(frame.mCarState);

@@ -172,7 +172,7 @@ public class CGameModeMenu : CWindow
 
                 // up to and including the first space are dynamic text, strip that off.
                 string[] strings = suffix.Split(' ');
-                suffix = strings[0];
+                suffix = String.Join(" ", strings, 1, strings.Length - 1);
             }
         }
         return suffix;

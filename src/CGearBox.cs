@@ -426,9 +426,21 @@ public class CGearBox
 	//---------------------------------
 	public void SetState(TStateData data)
 	{
+		// A restored gear switches the engine sound as a shift does.
+		bool gearChanged = (mCurrentGear != data.mCurrentGear);
+		if (gearChanged)
+		{
+			StopSound();
+		}
+		
 		mCurrentGear = data.mCurrentGear;
 		mRpm = data.mRpm;
 		mCarPos = data.mCarPos;
+		
+		if (gearChanged)
+		{
+			StartSound();
+		}
 		
 		// Rebuilds the current gear's torque from the restored rpm; the torques stored for the
 		// other gears stay as they were before the restore.

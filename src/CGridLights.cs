@@ -75,9 +75,6 @@ public class CGridLights
         mStartPos.mY = -1.0f * height;
         mEndPos.mX = mStartPos.mX;
         mEndPos.mY = screenHeight / 3;
-        // This overwrites the off-screen start, so the lights scroll in and out at their final
-        // height and only the fade shows.
-        mStartPos = mEndPos;
         mLight1.SetPosition(mStartPos);
 
         // Set width and height

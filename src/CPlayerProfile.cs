@@ -222,8 +222,9 @@ public class CPlayerProfile
 	}
 
 	/// <summary>
-	/// Returns false when saving is disabled, the device is disconnected, or the container or file
-	/// cannot be opened. FileMode.Create replaces any earlier file of that name.
+	/// Returns false when saving is disabled, the device is disconnected, the container or file
+	/// cannot be opened, or the data cannot be written. FileMode.Create replaces any earlier file
+	/// of that name.
 	/// </summary>
 	public bool SaveData<T>(String fileName, T data)
 	{
@@ -245,13 +246,13 @@ public class CPlayerProfile
 					try
 					{
 						serializer.Serialize(stream, data);
+						result = true;
 					}
 					catch (Exception)
 					{
 					}
 
 					stream.Close();
-					result = true;
 				}
 
 				container.Dispose();
@@ -285,13 +286,13 @@ public class CPlayerProfile
 					try
 					{
 						data = (T)serializer.Deserialize(stream);
+						result = true;
 					}
 					catch (Exception)
 					{
 					}
 
 					stream.Close();
-					result = true;
 				}
 
 				container.Dispose();

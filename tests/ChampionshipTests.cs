@@ -47,7 +47,7 @@ public class ChampionshipTests
         return CProfileManager.Global().GetProfile();
     }
 
-    /// <summary>Accepts Championship on GameModeMenu with the length spinner at its first value ("Short races").</summary>
+    /// <summary>Accepts Championship on GameModeMenu with the length spinner at its first value ("3 Short").</summary>
     private static void StartChampionship()
     {
         CWindowManager.CloseAllWindows();
@@ -146,6 +146,14 @@ public class ChampionshipTests
         try {
             CPlayerProfile profile = Start();
             Dictionary<string, int> totals = new Dictionary<string, int>();
+
+            // A rally is quit from its preview through its own dialog.
+            CWindowManager.CloseAllWindows();
+            CChampionshipWindow.SetMode(CChampionship.EMode.RALLY);
+            CWindowManager.OpenWindow("ChampionshipWindow");
+            Win("RacePreviewMenu").OnCancel();
+            Win("QuitRallyDialog").OnAccept();
+            Assert.True(IsOpen("GameModeMenu") && !IsOpen("ChampionshipWindow"));
 
             // Event 1; accepting the save dialog writes the progress and the scores.
             StartChampionship();

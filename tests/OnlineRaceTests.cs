@@ -26,8 +26,12 @@ public class OnlineRaceTests
 
     private class CReceiver : IMessageReceiver
     {
-        public bool mReadyToRace;
-        public void OnMessage(CMessage msg, CPlayer sender) { mReadyToRace |= msg.GetCode() == (int)EMessage.READY_TO_RACE; }
+        public bool mReadyToRace, mLeftRace;
+        public void OnMessage(CMessage msg, CPlayer sender)
+        {
+            mReadyToRace |= msg.GetCode() == (int)EMessage.READY_TO_RACE;
+            mLeftRace |= msg.GetCode() == (int)EMessage.PLAYER_LEFT_RACE;
+        }
     }
 
     private static readonly FieldInfo sGlobal = typeof(CSession).GetField("sGlobal", BindingFlags.NonPublic | BindingFlags.Static);
@@ -144,6 +148,15 @@ public class OnlineRaceTests
             host.SendMessage(new CMessage((int)EMessage.QUIT_RACE, true, true, false));
             Assert.True(Run(host, () => !IsOpen("RaceWindow"), 30));
             Assert.True(IsOpen("LobbyWindow"));
+
+            // In the next race the client quits through the pause menu, and the host is told it left.
+            host.SendMessage(new CMessage((int)EMessage.START_RACE, true, true, false));
+            Assert.True(Run(host, () => IsOpen("RaceWindow") && !CRaceWindow.IsLoading("RaceWindow", out float q), 600));
+            CWindowManager.GetWindow("RaceWindow").OnCancel();
+            Child("PauseDialog", "Quit").mAcceptCallback();
+            CWindowManager.GetWindow("QuitRaceDialog").OnAccept();
+            Assert.True(Run(host, () => onHost.mLeftRace, 30));
+            Assert.True(IsOpen("LobbyWindow") && !IsOpen("RaceWindow"));
             host.Disconnect();
             Assert.True(Run(host, () => IsOpen("GameModeMenu"), 30));
             Assert.False(IsOpen("LobbyWindow") || game.IsConnected());

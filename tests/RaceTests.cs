@@ -96,6 +96,9 @@ public class RaceTests : System.IDisposable
         Assert.Equal(CRace.EState.INTRO, Race().GetState());
         Frame(Keys.Enter);
         Assert.Equal(CRace.EState.COUNTDOWN, Race().GetState());
+        // The grid lights scroll in from above their place a third of the way down the screen.
+        Framework.Gfx.CSprite light = Field(Field(Race(), "mGridLights"), "mLight1") as Framework.Gfx.CSprite;
+        Assert.True(light.GetPosition().mY < Framework.Gfx.CEngine.GetScreenHeight() / 3);
         CHumanDriver human = null;
         for (int id = 200; human == null; id++) {
             human = CWorld.GetEntity(id) as CHumanDriver;
@@ -122,6 +125,16 @@ public class RaceTests : System.IDisposable
         Assert.Equal(0, human.GetLapCount());
         Assert.True((human.GetCar().GetPosition() - grid).Length() > 10.0f);
         Assert.Equal(CRace.EState.RUNNING, Race().GetState());
+
+        // Pushed sideways at speed, the car drifts with no brake and its skid sound plays.
+        CCar car = human.GetCar();
+        CCar.TStateData state = car.GetState();
+        TVector3 side = (car.GetRotation().mYaw + new TAngle(90, true)).GetDirectionXZ() * 15.0f;
+        state.mBodyState.mVX = side.mX;
+        state.mBodyState.mVZ = side.mZ;
+        car.SetState(state);
+        Frame();
+        Assert.True((Field(car, "mSkidSound") as Framework.Audio.CSource).IsPlaying());
     }
 
     [Fact]
@@ -166,6 +179,9 @@ public class RaceTests : System.IDisposable
         Frames(() => false, 180, () => Pilot(human, 2, 30.0f));
         TVector3 pos = human.GetCar().GetPosition();
         int time = human.GetTotalRaceTime().ToMilliseconds();
+        float distance = human.GetRaceDistance();
+        FieldInfo roadCenter = typeof(CDriver).GetField("mRoadCenter", BindingFlags.NonPublic | BindingFlags.Instance);
+        object center = roadCenter.GetValue(human);
         Frames(() => false, 60, () => Pilot(human, 2, 30.0f));
         Assert.True((human.GetCar().GetPosition() - pos).Length() > 10.0f);
         // Backspace held for as many frames as were driven: the timer is back where it was, the car
@@ -175,6 +191,9 @@ public class RaceTests : System.IDisposable
         Assert.True((Field(hud, "mRewindSprite") as Framework.Gfx.CSprite).IsEnabled());
         Assert.True((human.GetCar().GetPosition() - pos).Length() < 1.0f);
         Assert.Equal(time, human.GetTotalRaceTime().ToMilliseconds());
+        // The checkpoints crossed again count once, and the road borders are those of the restored segment.
+        Assert.Equal(distance, human.GetRaceDistance());
+        Assert.Equal(center, roadCenter.GetValue(human));
         Frame();
         Assert.Equal(CRace.EState.RUNNING, Race().GetState());
         Assert.False((Field(hud, "mRewindSprite") as Framework.Gfx.CSprite).IsEnabled());

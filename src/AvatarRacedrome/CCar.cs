@@ -800,7 +800,7 @@ namespace AvatarRacedrome
             float velocityScale = CMathUtils.Clamp(mLinearVelocity / breakKMHVelocity, 0.0f, 1.0f);
             // Brake skid volume rises with speed, reaching full at 30 (in the same units as
             // mLinearVelocity). It is silent in reverse and below 0.2 so that light braking makes
-            // no sound.
+            // no sound, unless the grip code plays it for a drift.
             float volumeScale = mBrake * velocityScale * (mReversing ? 0 : 1);
             
             if (volumeScale > 0.2f)
@@ -820,7 +820,7 @@ namespace AvatarRacedrome
                     mSkidSound.SetPosition(GetPosition());
                 }
             }
-            else if (mSkidSound.IsPlaying())
+            else if (mSkidSound.IsPlaying() && mTraction >= 0.8f)
             {
                 mSkidSound.Stop();
             }
