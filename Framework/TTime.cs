@@ -24,8 +24,8 @@ namespace Framework
         {
             int total = System.Math.Max(0, ToMilliseconds());
             min = total / 60000;
-            sec = (total / 1000) % 60;
-            ms = total % 1000;
+            sec = (total / CTime.MSECS_PER_SEC) % 60;
+            ms = total % CTime.MSECS_PER_SEC;
         }
 
         /// <summary>Writes "MM:SS.mmm" over the 9 characters at sb[index], without allocating.</summary>

@@ -14,7 +14,7 @@ public class CChampionshipOverWindow : CWindow
     CChampionship mChamp;
 
     public CChampionshipOverWindow(string name, Microsoft.Xna.Framework.Rectangle rect, int renderOrder)
-        : base(name, rect, CEngine.GetScene(2), renderOrder, true )
+        : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true )
     {
         mChamp = null;
     }

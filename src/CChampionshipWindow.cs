@@ -17,7 +17,7 @@ public class CChampionshipWindow : CWindow
 	private bool				mJustLoaded;
 
 	public CChampionshipWindow(String name, int renderOrder)
-		: base(name, new Rectangle(), CEngine.GetScene(2), renderOrder, true)
+		: base(name, new Rectangle(), CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
 	{
 		mChamp = null;
 		mFinished = false;

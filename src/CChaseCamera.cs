@@ -41,7 +41,7 @@ public class CChaseCamera : CEntity
         TAngle sunAngleXZ, CShader bloomShader, EViewport viewport)
         : base(entityId)
 	{
-        CScene scene = CEngine.GetScene( 2 );
+        CScene scene = CEngine.GetScene( (int)ESceneId.MAIN );
         mCamera = scene.CreateCamera( cameraId, 
 											CCamera.EMode.AVATAR, 
 											record.mNearPlane, 
@@ -123,7 +123,7 @@ public class CChaseCamera : CEntity
     {       
         if( mCamera != null )
         {
-            CScene scene = CEngine.GetScene( 2 );
+            CScene scene = CEngine.GetScene( (int)ESceneId.MAIN );
             scene.DestroyCamera( ref mCamera );
         }
         
@@ -222,7 +222,7 @@ public class CChaseCamera : CEntity
         // Only the first camera of the scene drives bloom, so in split screen the two views don't
         // fight over the shared shader.
         if (mBloomShader != null && 
-            mCamera.GetId() == CEngine.GetScene(2).GetFirstCameraId())
+            mCamera.GetId() == CEngine.GetScene((int)ESceneId.MAIN).GetFirstCameraId())
         {
             TAngle directionFromSun = TAngle.GetShortestDistance(mAngle, mSunAngle);
 

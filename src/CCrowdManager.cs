@@ -50,10 +50,10 @@ public class CCrowdManager
 		mBatches.Add(db.CreateBillboards("grada_o", scene, offset));
 
 		// Create the scene consisting of all the avatars
-		mScene = Framework.Gfx.CEngine.GetScene(1);
+		mScene = Framework.Gfx.CEngine.GetScene((int)ESceneId.CROWD);
 		mScene.Enable(true);
 
-		CCamera camera = mScene.CreateCamera(11, CCamera.EMode.PERSPECTIVE, 1, 100, 10);
+		CCamera camera = mScene.CreateCamera((int)ECameraId.CROWD, CCamera.EMode.PERSPECTIVE, 1, 100, 10);
 		camera.ScaleAspectRatio(4);
 
 		/*

@@ -146,7 +146,7 @@ public class CDriver : CEntity
 		
 		if (mMinimapIcon != null)
 		{
-			CEngine.GetScene(2).DestroySprite(ref mMinimapIcon);
+			CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mMinimapIcon);
 		}
 	}
 	

@@ -150,9 +150,7 @@ public class CGameModeMenu : CWindow
     public static int GetCurrentCategory()
     {
         // Always category 0. Driver counts and available cars are looked up for this category.
-        int retVal = 0;
-
-        return retVal;
+        return (int)ECategory.BEGINNER;
     }
 
 

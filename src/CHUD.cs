@@ -125,7 +125,7 @@ public class CHUD
 		// CURVE SIGN
 		mCurveIndicator = null;
 
-		CScene scene = CEngine.GetScene(2);
+		CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
 
 		// WRONG WAY SIGN
 		mWrongWaySprite = scene.CreateSprite("gui\\textures\\WrongWay");
@@ -178,15 +178,15 @@ public class CHUD
 		}
 
 		if (mCheckeredFlag != null) {
-			CEngine.GetScene(2).DestroySprite(ref mCheckeredFlag);
+			CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mCheckeredFlag);
 		}
 
 		if (mWrongWaySprite != null) {
-			CEngine.GetScene(2).DestroySprite(ref mWrongWaySprite);
+			CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mWrongWaySprite);
 		}
 
 		if (mRewindSprite != null) {		
-			CEngine.GetScene(2).DestroySprite(ref mRewindSprite);
+			CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mRewindSprite);
 		}
 	}
 

@@ -380,9 +380,9 @@ public class CHumanDriver : CDriver
             int id = scene.GetFirstCameraId();
             switch ( id )
             {
-                case 0: id = 2; break;
-                case 2: id = 4; break;
-                case 4: id = 0; break;
+                case (int)ECameraId.CHASE_NEAR: id = (int)ECameraId.CHASE_FAR; break;
+                case (int)ECameraId.CHASE_FAR: id = (int)ECameraId.FIRST_PERSON; break;
+                case (int)ECameraId.FIRST_PERSON: id = (int)ECameraId.CHASE_NEAR; break;
             }
             scene.SetFirstCameraId( id );
             return;
@@ -391,9 +391,9 @@ public class CHumanDriver : CDriver
         int sid = scene.GetSecondCameraId();
         switch ( sid )
         {
-            case 1: sid = 3; break;
-            case 3: sid = 5; break;
-            case 5: sid = 1; break;
+            case (int)ECameraId.CHASE_NEAR2: sid = (int)ECameraId.CHASE_FAR2; break;
+            case (int)ECameraId.CHASE_FAR2: sid = (int)ECameraId.FIRST_PERSON2; break;
+            case (int)ECameraId.FIRST_PERSON2: sid = (int)ECameraId.CHASE_NEAR2; break;
         }
         scene.SetSecondCameraId( sid );
     }

@@ -19,8 +19,8 @@ public class CLobbyWindow : CWindow, IMessageReceiver
     /// <summary>
     /// Constants
     /// </summary>
-    const int mRaceSetupMsgCode = 0;
-    const int mStartGameMsgCode = 2;
+    const int mRaceSetupMsgCode = (int)EMessage.RACE_SETUP;
+    const int mStartGameMsgCode = (int)EMessage.START_RACE;
 
     /// <summary>
     /// Attributes
@@ -323,7 +323,7 @@ public class CLobbyWindow : CWindow, IMessageReceiver
         raceParams.mChampionship = null;
         raceParams.mAutomaticGearbox = true;
         raceParams.mLaps = mSelectedLaps;
-        raceParams.mCarSetup = 0;
+        raceParams.mCarSetup = (int)CCarSetup.EIndex.BALANCED;
         raceParams.mReverseTrack = mSelectedReverse;
         raceParams.mRemotePlayerNamesOn = GetRemotePlayerNamesOn();
         raceParams.mAutoBrakes = CCarSetupWindow.GetAutobrakes("CarSetupWindow");

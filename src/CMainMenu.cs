@@ -15,7 +15,7 @@ public class CMainMenu : CWindow
 {
 	private bool mTrialMode;
 	
-	public CMainMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(2), renderOrder, true)  {
+	public CMainMenu(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)  {
 	}
 	
 	public static CWindow Create(string name, Rectangle rect, int renderOrder) {

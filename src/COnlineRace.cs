@@ -92,10 +92,10 @@ public class COnlineRace : CRace, IMessageReceiver
             ? CProfileManager.Global().GetProfile().GetAvatarDescription()
             : AvatarDescription.CreateRandom(AvatarBodyType.Male);
 
-        CCar car = CreateCar(param, true, first, laneOffs, row, index + 100, carRecord, color, flag, true, true, avatar);
+        CCar car = CreateCar(param, true, first, laneOffs, row, index + (int)EEntityId.CAR1, carRecord, color, flag, true, true, avatar);
         
         CDriverDatabase.TRecord driverRecord = new CDriverDatabase.TRecord(name, carName);
-        CreateDriver(CDriver.EType.HUMAN, driverRecord, index + 200, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, false, param.mAutoBrakes);
+        CreateDriver(CDriver.EType.HUMAN, driverRecord, index + (int)EEntityId.DRIVER1, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, false, param.mAutoBrakes);
     }
 
     private void CreateBotDriver(int index, int startPos, TParams param, CTrackGuide trackGuide, float laneOffs, int row, ref int botCount)
@@ -110,9 +110,9 @@ public class COnlineRace : CRace, IMessageReceiver
 
             AvatarDescription avatar = CPredefinedAvatars.GetByName(driverRecord.mAvatar);
     
-            CCar car = CreateCar(param, false, true, laneOffs, row, index + 100, carRecord, color, flag, driverRecord.mMale, true, avatar);
+            CCar car = CreateCar(param, false, true, laneOffs, row, index + (int)EEntityId.CAR1, carRecord, color, flag, driverRecord.mMale, true, avatar);
             
-            CreateDriver(CDriver.EType.BOT, driverRecord, index + 200, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, false, true);
+            CreateDriver(CDriver.EType.BOT, driverRecord, index + (int)EEntityId.DRIVER1, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, false, true);
         }
     }
 
@@ -139,10 +139,10 @@ public class COnlineRace : CRace, IMessageReceiver
 
         CCarDatabase.TRecord carRecord = CDatabaseManager.GetCarDB().GetRecord(carName);
 
-        CCar car = CreateCar(param, false, true, laneOffs, row, index + 100, carRecord, color, flag, true, false, avatar);
+        CCar car = CreateCar(param, false, true, laneOffs, row, index + (int)EEntityId.CAR1, carRecord, color, flag, true, false, avatar);
 
         CDriverDatabase.TRecord driverRecord = new CDriverDatabase.TRecord(name, carName);
-        CRemoteDriver remoteDriver = CreateDriver(CDriver.EType.REMOTE, driverRecord, index + 200, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, param.mRemotePlayerNamesOn, false) as CRemoteDriver;
+        CRemoteDriver remoteDriver = CreateDriver(CDriver.EType.REMOTE, driverRecord, index + (int)EEntityId.DRIVER1, car, param.mLaps, param.mNumCars, startPos, trackGuide, param.mTrackData, param.mRemotePlayerNamesOn, false) as CRemoteDriver;
         if (remoteDriver != null)
         {
             player.AddMessageReceiver(remoteDriver);

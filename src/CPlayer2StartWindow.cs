@@ -19,7 +19,7 @@ public class CPlayer2StartWindow : CWindow
      * Class constructor
      */
     public CPlayer2StartWindow(String name, Rectangle rect, int renderOrder)
-        : base(name, rect, CEngine.GetScene(2), renderOrder, true)
+        : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
     {
     }
 

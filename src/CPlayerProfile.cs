@@ -346,9 +346,9 @@ public class CPlayerProfile
 	{
 		switch (category)
 		{
-			case 0 : UpdatePosIfBetter(ref mTrophies.mBeginnerChampPos, pos); break;
-			case 1 : UpdatePosIfBetter(ref mTrophies.mAdvancedChampPos, pos); break;
-			case 2 : UpdatePosIfBetter(ref mTrophies.mProChampPos,      pos); break;
+			case (int)CGameModeMenu.ECategory.BEGINNER: UpdatePosIfBetter(ref mTrophies.mBeginnerChampPos, pos); break;
+			case (int)CGameModeMenu.ECategory.ADVANCED: UpdatePosIfBetter(ref mTrophies.mAdvancedChampPos, pos); break;
+			case (int)CGameModeMenu.ECategory.PRO: UpdatePosIfBetter(ref mTrophies.mProChampPos,      pos); break;
 			default: break;
 		}
 	}
@@ -357,9 +357,9 @@ public class CPlayerProfile
 	{
 		switch (category)
 		{
-			case 0 : UpdatePosIfBetter(ref mTrophies.mBeginnerRallyPos, pos); break;
-			case 1 : UpdatePosIfBetter(ref mTrophies.mAdvancedRallyPos, pos); break;
-			case 2 : UpdatePosIfBetter(ref mTrophies.mProRallyPos,      pos); break;
+			case (int)CGameModeMenu.ECategory.BEGINNER: UpdatePosIfBetter(ref mTrophies.mBeginnerRallyPos, pos); break;
+			case (int)CGameModeMenu.ECategory.ADVANCED: UpdatePosIfBetter(ref mTrophies.mAdvancedRallyPos, pos); break;
+			case (int)CGameModeMenu.ECategory.PRO: UpdatePosIfBetter(ref mTrophies.mProRallyPos,      pos); break;
 			default: break;
 		}
 	}
@@ -416,9 +416,9 @@ public class CPlayerProfile
 	{
 		switch (category)
 		{
-			case 0 : mScores.mBeginnerChampPoints = points; break;
-			case 1 : mScores.mAdvancedChampPoints = points; break;
-			case 2 : mScores.mProChampPoints      = points; break;
+			case (int)CGameModeMenu.ECategory.BEGINNER: mScores.mBeginnerChampPoints = points; break;
+			case (int)CGameModeMenu.ECategory.ADVANCED: mScores.mAdvancedChampPoints = points; break;
+			case (int)CGameModeMenu.ECategory.PRO: mScores.mProChampPoints      = points; break;
 			default: break;
 		}
 
@@ -429,9 +429,9 @@ public class CPlayerProfile
 	{
 		switch (category)
 		{
-			case 0 : mScores.mBeginnerRallyPoints = points; break;
-			case 1 : mScores.mAdvancedRallyPoints = points; break;
-			case 2 : mScores.mProRallyPoints      = points; break;
+			case (int)CGameModeMenu.ECategory.BEGINNER: mScores.mBeginnerRallyPoints = points; break;
+			case (int)CGameModeMenu.ECategory.ADVANCED: mScores.mAdvancedRallyPoints = points; break;
+			case (int)CGameModeMenu.ECategory.PRO: mScores.mProRallyPoints      = points; break;
 			default: break;
 		}
 

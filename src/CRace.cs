@@ -18,8 +18,8 @@ public class CRace
 {
     #region constants
 
-    private const int CAR_STARTING_ID = 100;
-    private const int DRIVER_STARTING_ID = 200;
+    private const int CAR_STARTING_ID = (int)EEntityId.CAR1;
+    private const int DRIVER_STARTING_ID = (int)EEntityId.DRIVER1;
     #endregion
 
     #region data
@@ -103,8 +103,8 @@ public class CRace
     {
         mParams = param;
         mTerrain = null;
-        mStartCountdown = new TTime(param.mSecondsToStart * 1000);
-        mFinishDelay = new TTime(param.mSecondsAfterFinish * 1000);
+        mStartCountdown = new TTime(param.mSecondsToStart * CTime.MSECS_PER_SEC);
+        mFinishDelay = new TTime(param.mSecondsAfterFinish * CTime.MSECS_PER_SEC);
         mNotifyPosDelay = new TTime();
         mState = EState.LOADING;
         mLoadingStep = 0;
@@ -599,7 +599,7 @@ public class CRace
     private void InitCameras(CCameraDatabase db, int current, bool splitScreen)
     {
         // always a free camera
-        CWorld.AddEntity(new CFreeCamera(0, 6, mSplineList.Get(0).GetStartPoint() + new TVector3(20.0f, 5.0f, -20.0f), CReader.First()));
+        CWorld.AddEntity(new CFreeCamera((int)EEntityId.FREE_CAMERA, (int)ECameraId.FREE, mSplineList.Get(0).GetStartPoint() + new TVector3(20.0f, 5.0f, -20.0f), CReader.First()));
 
         // always two chase cameras and one front camera per player
         TAngle lookAngle = new TVector3(-1.0f, 1.0f, 1.0f).GetAngleXZ();
@@ -624,28 +624,28 @@ public class CRace
                 // Camera ids are offset by the player index: 1 and 2 are near chase, 3 and 4 are
                 // far chase, 5 and 6 are front, and 7 and 8 are intro. The chase distances are
                 // lengthened by the car's length.
-                CWorld.AddEntity(new CChaseCamera(car, 1 + i, 0 + i, recordChaseNear, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_NEAR + i, (int)ECameraId.CHASE_NEAR + i, recordChaseNear, lookAngle, chaseShader, viewport));
 
                 // far chase-cam
                 CCameraDatabase.TRecord recordChaseFar = db.GetRecord("ChaseFar");
                 recordChaseFar.mDistance += car.GetParams().mData.mLength;
                 recordChaseFar.mReverseDistance += car.GetParams().mData.mLength;
-                CWorld.AddEntity(new CChaseCamera(car, 3 + i, 2 + i, recordChaseFar, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_FAR + i, (int)ECameraId.CHASE_FAR + i, recordChaseFar, lookAngle, chaseShader, viewport));
 
                 // front cam
                 CCameraDatabase.TRecord recordFront = db.GetRecord("Front");
-                CWorld.AddEntity(new CChaseCamera(car, 5 + i, 4 + i, recordFront, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.FIRST_PERSON_CAMERA + i, (int)ECameraId.FIRST_PERSON + i, recordFront, lookAngle, chaseShader, viewport));
 
                 // intro orbital cam
                 CCameraDatabase.TRecord recordIntro = db.GetRecord("Intro");
                 recordIntro.mDistance += car.GetParams().mData.mLength;
                 recordIntro.mReverseDistance += car.GetParams().mData.mLength;
                 TVector3 target = car.GetPosition() + new TVector3(0.0f, 1.4f, 0.0f);
-                CWorld.AddEntity(new CIntroCamera(7 + i, 7 + i, target, recordIntro, car.GetRotation().mYaw, lookAngle, chaseShader, 9));                
+                CWorld.AddEntity(new CIntroCamera((int)EEntityId.INTRO_CAMERA + i, (int)ECameraId.INTRO + i, target, recordIntro, car.GetRotation().mYaw, lookAngle, chaseShader, 9));                
             }
         }
 
-        CScene scene = CEngine.GetScene(2);
+        CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
         scene.SetFirstCameraId(current);
         if (splitScreen)
         {
@@ -659,38 +659,38 @@ public class CRace
     /// </summary>
     private void EndCameras()
     {
-        CIntroCamera introCam = CWorld.GetEntity(7) as CIntroCamera;
-        CWorld.RemoveEntity(7);
+        CIntroCamera introCam = CWorld.GetEntity((int)EEntityId.INTRO_CAMERA) as CIntroCamera;
+        CWorld.RemoveEntity((int)EEntityId.INTRO_CAMERA);
         if (introCam != null) {
             introCam.Release();
         }
 
-        CFreeCamera freeCam = CWorld.GetEntity(0) as CFreeCamera;
-        CWorld.RemoveEntity(0);
+        CFreeCamera freeCam = CWorld.GetEntity((int)EEntityId.FREE_CAMERA) as CFreeCamera;
+        CWorld.RemoveEntity((int)EEntityId.FREE_CAMERA);
         if (freeCam != null) {
             freeCam.Release(CReader.First());
         }
 
-        CChaseCamera chaseCam = CWorld.GetEntity(1) as CChaseCamera;
-        CWorld.RemoveEntity(1);
+        CChaseCamera chaseCam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_NEAR) as CChaseCamera;
+        CWorld.RemoveEntity((int)EEntityId.CHASE_CAMERA_NEAR);
         if (chaseCam != null) {
             chaseCam.Release();
         }
 
-        chaseCam = CWorld.GetEntity(3) as CChaseCamera;
-        CWorld.RemoveEntity(3);
+        chaseCam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_FAR) as CChaseCamera;
+        CWorld.RemoveEntity((int)EEntityId.CHASE_CAMERA_FAR);
         if (chaseCam != null) {
             chaseCam.Release();
         }
 
-        chaseCam = CWorld.GetEntity(5) as CChaseCamera;
-        CWorld.RemoveEntity(5);
+        chaseCam = CWorld.GetEntity((int)EEntityId.FIRST_PERSON_CAMERA) as CChaseCamera;
+        CWorld.RemoveEntity((int)EEntityId.FIRST_PERSON_CAMERA);
         if (chaseCam != null) {
             chaseCam.Release();
         }
 
         // Player two's cameras in split screen: chase ids 2, 4 and 6, intro id 8.
-        for (int id = 2; id <= 8; id += 2) {
+        for (int id = (int)EEntityId.CHASE_CAMERA_NEAR2; id <= (int)EEntityId.INTRO_CAMERA2; id += 2) {
             CEntity camera = CWorld.GetEntity(id);
             CWorld.RemoveEntity(id);
             if (camera is CChaseCamera) {
@@ -817,7 +817,7 @@ public class CRace
 
         // add models (trees, stones)
         if (!String.IsNullOrEmpty(record.mModel)) {
-            CScene scene = CEngine.GetScene(2);
+            CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
             // Plants with a negative height offset get no shadow casting batch.
             if (record.mHeightOffset >= 0.0f) {
                 // shadow casting batch - only visible trees
@@ -834,7 +834,7 @@ public class CRace
             }
 
             // visible batch
-            scene = CEngine.GetScene(2);
+            scene = CEngine.GetScene((int)ESceneId.MAIN);
             CEditMesh batch = scene.CreateMeshBatch(record.mModel, points, angles, record.mMultipleInstances ? sizeScales : null, false /* shadow caster */, null, 0.0f);
             batch.SetShader(@"shaders\Trees", "Lit");            
             batch.GetShader(0).EnableAlphaTest(true);
@@ -847,7 +847,7 @@ public class CRace
 
         // add sprites
         if (!string.IsNullOrEmpty(record.mBillboardName)) {
-            CScene scene = CEngine.GetScene(2);
+            CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
             CBillboardBatch batch = scene.CreateBillboardBatch(@"shaders\Billboard", false /* no batching */, points.Size(), record.mBillboardName);
             batch.GetShader().EnableAlphaTest(true);
             batch.GetShader().SetFogColor(param.mFogColor);
@@ -906,17 +906,17 @@ public class CRace
         }
 
         if (car != null) {
-            CChaseCamera chaseCam = CWorld.GetEntity(1) as CChaseCamera;
+            CChaseCamera chaseCam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_NEAR) as CChaseCamera;
             if (chaseCam != null) {
                 chaseCam.SetCar(car);
             }
 
-            chaseCam = CWorld.GetEntity(3) as CChaseCamera;
+            chaseCam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_FAR) as CChaseCamera;
             if (chaseCam != null) {
                 chaseCam.SetCar(car);
             }
 
-            chaseCam = CWorld.GetEntity(5) as CChaseCamera;
+            chaseCam = CWorld.GetEntity((int)EEntityId.FIRST_PERSON_CAMERA) as CChaseCamera;
             if (chaseCam != null) {
                 chaseCam.SetCar(car);
             }
@@ -927,7 +927,7 @@ public class CRace
     {
         // check wich car the player cameras are following
         CCar car = null;
-        CChaseCamera chaseCam = CWorld.GetEntity(1) as CChaseCamera;
+        CChaseCamera chaseCam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_NEAR) as CChaseCamera;
         if (chaseCam != null) {
             for (int i = 0; i < mDrivers.Size(); i++) {
                 if (mDrivers.Get(i).GetCar() == chaseCam.GetCar()) {
@@ -941,7 +941,7 @@ public class CRace
 
         // move all player cameras to follow next car
         if (car != null) {
-            for (int i = 1; i <= 5; i++) {
+            for (int i = (int)EEntityId.CHASE_CAMERA_NEAR; i <= (int)EEntityId.FIRST_PERSON_CAMERA; i++) {
                 chaseCam = CWorld.GetEntity(i) as CChaseCamera;
                 if (chaseCam != null) {
                     chaseCam.SetCar(car);
@@ -998,7 +998,7 @@ public class CRace
 
     private void UpdateLoadingState()
     {
-        CScene scene = CEngine.GetScene(2);
+        CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
         switch (mLoadingStep)
         {
             case 0:
@@ -1043,11 +1043,11 @@ public class CRace
                 // Split screen and online skip the intro orbit and start from camera 0. Other
                 // modes start on the intro camera, which has id 7.
                 if (mParams.mType == EType.SPLITSCREEN || mParams.mType == EType.ONLINE) {
-                    InitCameras(CDatabaseManager.GetCameraDB(), 0, (mParams.mType == EType.SPLITSCREEN));
+                    InitCameras(CDatabaseManager.GetCameraDB(), (int)ECameraId.CHASE_NEAR, (mParams.mType == EType.SPLITSCREEN));
                     mState = EState.WAITING;
                 }
                 else {
-                    InitCameras(CDatabaseManager.GetCameraDB(), 7, false);
+                    InitCameras(CDatabaseManager.GetCameraDB(), (int)ECameraId.INTRO, false);
                     mState = EState.INTRO;
                 }
 
@@ -1063,12 +1063,12 @@ public class CRace
 
     private void UpdateIntroState(TTime elapsed)
     {
-        CIntroCamera introCam = CWorld.GetEntity(7) as CIntroCamera;
+        CIntroCamera introCam = CWorld.GetEntity((int)EEntityId.INTRO_CAMERA) as CIntroCamera;
         // With no intro camera, the intro ends right away. Audio fades in as the orbit progresses.
         if (introCam == null || introCam.OrbitCompleted()) {
             mState = EState.WAITING;
-            CScene scene = CEngine.GetScene(2);
-            scene.SetFirstCameraId(0);
+            CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
+            scene.SetFirstCameraId((int)ECameraId.CHASE_NEAR);
             CAudioEngine.SetMasterVolume(1.0f);
         }
 
@@ -1090,8 +1090,8 @@ public class CRace
         {
             CAudioEngine.SetMasterVolume(1.0f);
             mState = EState.WAITING;
-            CScene scene = CEngine.GetScene(2);
-            scene.SetFirstCameraId(0);
+            CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
+            scene.SetFirstCameraId((int)ECameraId.CHASE_NEAR);
         }
     }
 
@@ -1188,7 +1188,7 @@ public class CRace
         }
 
         // init podium
-        mPodium = new CPodium(mDrivers, podiumPos, CEngine.GetScene(2), CWorld.GetEntity(7) as CIntroCamera);
+        mPodium = new CPodium(mDrivers, podiumPos, CEngine.GetScene((int)ESceneId.MAIN), CWorld.GetEntity((int)EEntityId.INTRO_CAMERA) as CIntroCamera);
     }
 
     private void UpdatePodiumState(TTime elapsed)
@@ -1443,7 +1443,7 @@ public class CRace
     {
         // The active camera is kept so that play resumes on the same view after the cameras are
         // recreated.
-        int currentCameraId = CEngine.GetScene(2).GetFirstCameraId();
+        int currentCameraId = CEngine.GetScene((int)ESceneId.MAIN).GetFirstCameraId();
         mGridLights.Stop();
         EndCameras();
         EndCarsAndDrivers();
@@ -1451,8 +1451,8 @@ public class CRace
         InitCameras(CDatabaseManager.GetCameraDB(), currentCameraId, (mParams.mType == EType.SPLITSCREEN));
         RegisterDebugControls(CReader.First());
         
-		mStartCountdown = new TTime(mParams.mSecondsToStart * 1000);
-        mFinishDelay = new TTime(mParams.mSecondsAfterFinish * 1000);
+		mStartCountdown = new TTime(mParams.mSecondsToStart * CTime.MSECS_PER_SEC);
+        mFinishDelay = new TTime(mParams.mSecondsAfterFinish * CTime.MSECS_PER_SEC);
         // A restart goes straight to waiting, skipping the intro, and restarts the full countdown
         // and finish delay.
         mState = EState.WAITING;
@@ -1517,17 +1517,17 @@ public class CRace
         }
 
         // update chase cams
-        CChaseCamera cam = CWorld.GetEntity(1) as CChaseCamera;
+        CChaseCamera cam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_NEAR) as CChaseCamera;
         if (cam != null) {
             cam.Update(elapsed);
         }
 
-        cam = CWorld.GetEntity(3) as CChaseCamera;
+        cam = CWorld.GetEntity((int)EEntityId.CHASE_CAMERA_FAR) as CChaseCamera;
         if (cam != null) {
             cam.Update(elapsed);
         }
 
-        cam = CWorld.GetEntity(5) as CChaseCamera;
+        cam = CWorld.GetEntity((int)EEntityId.FIRST_PERSON_CAMERA) as CChaseCamera;
         if (cam != null) {
             cam.Update(elapsed);
         }

@@ -31,7 +31,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
     // functions
     // -----------------------------------------------------------
     public CRaceWindow(string name, Rectangle rect, int renderOrder)
-        : base(name, rect, CEngine.GetScene(2),
+        : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN),
                renderOrder, true)
     {
         mRace = null;
@@ -222,7 +222,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
         EnableInputs(false);
 
         // disable the framerate counter
-        CEngine.DisableFrameRateCounter(2);
+        CEngine.DisableFrameRateCounter((int)ESceneId.MAIN);
 
         // hide the message display
         CSessionEventHandler.Global().EnableMessageDisplay(false);
@@ -239,14 +239,14 @@ public class CRaceWindow : CWindow, IMessageReceiver
         CPhysEngine.Reset();
         
         // clear the 3D scene
-        CEngine.GetScene(2).Clear();
+        CEngine.GetScene((int)ESceneId.MAIN).Clear();
 
         // switch to the main menu music
         CMusicPlayer musicPlayer = CMusicPlayer.Global();
 
         // The current music fades over 1500 while the menu track, index 0, starts looping.
         musicPlayer.FadeOut(new TTime(1500));
-        musicPlayer.Play(0, true);
+        musicPlayer.Play((int)EMusic.MENU, true);
 
         // change the master volume to one
         CAudioEngine.SetMasterVolume(1.0f);
@@ -334,7 +334,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
     private void UpdateSounds(TTime elapsed)
     {
         // update the listener position
-        CScene scene = CEngine.GetScene(2);
+        CScene scene = CEngine.GetScene((int)ESceneId.MAIN);
         CCamera camera = scene.GetFirstCamera();
 
         // In FPS mode the listener is not updated and keeps its last position; index 0 is the

@@ -30,13 +30,13 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 		mReadyToRace = false;
 		mPacketReceived = false;
 		
-		mMinimapIcon = CEngine.GetScene(2).CreateSprite("gui\\textures\\MinimapBot", null);
+		mMinimapIcon = CEngine.GetScene((int)ESceneId.MAIN).CreateSprite("gui\\textures\\MinimapBot", null);
 		// The name sprite uses order 116, so it draws just above this minimap icon.
 		mMinimapIcon.SetRenderOrder(115);
 		
 		if (param.mShowName)
 		{
-			mNameSprite = CEngine.GetScene(2).CreateTextSprite("fonts\\PlayerNames", param.mRecord.mName, true);
+			mNameSprite = CEngine.GetScene((int)ESceneId.MAIN).CreateTextSprite("fonts\\PlayerNames", param.mRecord.mName, true);
 			mNameSprite.SetRenderOrder(116);
 			mNameSprite.SetBorder(true);
 			mNameSprite.SetColor(new TColor(0.0f, 1.0f, 0.0f, 0.7f));
@@ -54,7 +54,7 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 		
 		if (mNameSprite != null)
 		{
-			CEngine.GetScene(2).DestroySprite(ref mNameSprite);
+			CEngine.GetScene((int)ESceneId.MAIN).DestroySprite(ref mNameSprite);
 		}
 	}
 	
@@ -196,7 +196,7 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 	//------------------------------------
 	private void UpdateNameSpritePosition(bool firstTime)
 	{
-		CCamera camera = CEngine.GetScene(2).GetFirstCamera();
+		CCamera camera = CEngine.GetScene((int)ESceneId.MAIN).GetFirstCamera();
 		
 		if (camera != null && mNameSprite != null)
 		{

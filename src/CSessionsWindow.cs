@@ -24,7 +24,7 @@ public class CSessionsWindow : CWindow
 	/// </summary>
 	private static bool mLiveSession = true;
 
-	public CSessionsWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene(2), renderOrder, true)  {
+	public CSessionsWindow(string name, Rectangle rect, int renderOrder) : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)  {
 	}
 	
 	public static CWindow Create(string name, Rectangle rect, int renderOrder) {

@@ -20,7 +20,7 @@ public class CStartWindow : CWindow
 	private EInitializationStage mStage;
 
 	public CStartWindow(String name, Rectangle rect, int renderOrder) :
-		base(name, rect, CEngine.GetScene(2), renderOrder, true)
+		base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
 	{
 		// Xbox waits for Start so the pad that pressed it picks the profile; other platforms wait
 		// for any gamer to sign in.
@@ -156,7 +156,7 @@ public class CStartWindow : CWindow
 				{
 					CloseThis();
 					CWindowManager.OpenWindow("MainMenu");
-					CMusicPlayer.Global().Play(0, true);
+					CMusicPlayer.Global().Play((int)EMusic.MENU, true);
 				}
 				break;
 		}

@@ -10,7 +10,7 @@ using Framework.Input;
 public class CTrophiesWindow : CWindow
 {
     public CTrophiesWindow(string name, Microsoft.Xna.Framework.Rectangle rect, int renderOrder)
-        : base(name, rect, CEngine.GetScene(2), renderOrder, true )
+        : base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true )
     {
     }
     public static CWindow Create(string name, Microsoft.Xna.Framework.Rectangle rect, int renderOrder)
@@ -58,7 +58,7 @@ public class CTrophiesWindow : CWindow
 
             // A position above 3 shows the black trophy (index 0); the clamp also keeps pos inside
             // the four assets as long as POS_END does not exceed 4.
-            pos = CMathUtils.Clamp( (pos > 3) ? 0 : pos, 
+            pos = CMathUtils.Clamp( (pos > (int)CGameModeMenu.EPositions.THIRD) ? 0 : pos, 
                                           0, 
                                           (int)CGameModeMenu.EPositions.POS_END - 1 );
 

@@ -29,12 +29,12 @@ public class CPlayerProperties : IMessageReceiver
 	{
 		switch (msg.GetCode())
 		{
-			// Code 1 carries the car setup; code 7 puts the player back in the lobby.
-			case 1:
+			// CAR_SETUP carries the car setup; PLAYER_LEFT_RACE puts the player back in the lobby.
+			case (int)EMessage.CAR_SETUP:
 				OnCarSetupMsg(msg as CCarSetupMessage);
 				break;
 
-			case 7:
+			case (int)EMessage.PLAYER_LEFT_RACE:
 				mInLobby = true;
 				break;
 		}
@@ -42,7 +42,7 @@ public class CPlayerProperties : IMessageReceiver
 
 	private void OnCarSetupMsg(CCarSetupMessage msg)
 	{
-		// A message with code 1 that is not a CCarSetupMessage is ignored and the previous values
+		// A CAR_SETUP message that is not a CCarSetupMessage is ignored and the previous values
 		// are kept.
 		if (msg != null)
 		{
@@ -94,7 +94,7 @@ public class CCarSetupWindow : CWindow
 	private bool mPrimaryPlayer;
 
 	public CCarSetupWindow(String name, Rectangle rect, int renderOrder) :
-		base(name, rect, CEngine.GetScene(2), renderOrder, true)
+		base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
 	{
 		mAvailableCars = null;
 

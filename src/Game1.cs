@@ -81,7 +81,7 @@ public class Game1 : Game
         CProfileManager.Global().SetTitleName(Assembly.GetExecutingAssembly().GetName().Name);
 
         // Init engines
-        Framework.Gfx.CEngine.Init(GraphicsDevice, Content, 3);
+        Framework.Gfx.CEngine.Init(GraphicsDevice, Content, (int)ESceneId.MAX);
 
         // Input must be set up before the window manager, because menu navigation is bound to the
         // "menu_select" and "menu_enter" actions.
@@ -249,8 +249,8 @@ public class Game1 : Game
         CMenuCallbacks.Init();
 
         // Load music
-        CMusicPlayer.Global().LoadSong(0, @"music\menu");
-        CMusicPlayer.Global().LoadSong(1, @"music\race");
+        CMusicPlayer.Global().LoadSong((int)EMusic.MENU, @"music\menu");
+        CMusicPlayer.Global().LoadSong((int)EMusic.RACE, @"music\race");
 
         // Open Start window
         CWindowManager.OpenWindow("StartWindow");

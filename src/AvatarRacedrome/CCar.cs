@@ -121,7 +121,7 @@ namespace AvatarRacedrome
 
             // Scene 2 is the scene the car, avatar and smoke emitter all use; Release must destroy
             // them in that same scene.
-            SetupModel(Framework.Gfx.CEngine.GetScene(2));
+            SetupModel(Framework.Gfx.CEngine.GetScene((int)ESceneId.MAIN));
             mModel.SetPosition(new TVector3(startPos.mX, trackHeight, startPos.mZ));
             mModel.SetRotation(new TAngle3(startRot, TAngle.Zero(), TAngle.Zero()));
 
@@ -205,7 +205,7 @@ namespace AvatarRacedrome
 
             if (mModel != null)
             {
-                Framework.Gfx.CEngine.GetScene(2).DestroyModel(ref mModel);
+                Framework.Gfx.CEngine.GetScene((int)ESceneId.MAIN).DestroyModel(ref mModel);
                 // The body exists only when mPhysics is set, so its callback is cleared before it
                 // is destroyed. This keeps OnCollision from running on a released car.
                 if (mParams.mPhysics)
@@ -220,7 +220,7 @@ namespace AvatarRacedrome
                 // The avatar is detached before it is destroyed so the car model's hierarchy no
                 // longer refers to it.
                 mAvatarModel.Detach();
-                Framework.Gfx.CEngine.GetScene(2).DestroyAvatarModel(ref mAvatarModel);
+                Framework.Gfx.CEngine.GetScene((int)ESceneId.MAIN).DestroyAvatarModel(ref mAvatarModel);
             }
         }
 
@@ -331,10 +331,10 @@ namespace AvatarRacedrome
             // create smoke particle emitter
             CParticleEmitter.TParams smokeParams = new CParticleEmitter.TParams();
             CDatabaseManager.GetParticleEmitterDB().GetRecord("Smoke").CopyToEmitterParams(ref smokeParams);
-            smokeParams.mSceneId = 2;
+            smokeParams.mSceneId = (int)ESceneId.MAIN;
             // Emitter id is carId + 200. For example, car 100 gets emitter 300. This assumes car
             // ids start at 100, so each emitter id stays distinct.
-            int smokeEmitterId = 300 + carId - 100;
+            int smokeEmitterId = (int)EEntityId.PARTICLE_EMITTER1 + carId - (int)EEntityId.CAR1;
             mSmokeEmitter = new CParticleEmitter(smokeEmitterId, smokeParams);
             CWorld.AddEntity(mSmokeEmitter);
         }
@@ -857,8 +857,8 @@ namespace AvatarRacedrome
                     int primarySource = mParams.mPrimaryCamera ? 0 : 1;
 
                     // apply shake to the cameras of this car
-                    int drivingView = primarySource + 1;
-                    int cockpitView = primarySource + 5;
+                    int drivingView = primarySource + (int)EEntityId.CHASE_CAMERA_NEAR;
+                    int cockpitView = primarySource + (int)EEntityId.FIRST_PERSON_CAMERA;
                     for (int i = drivingView; i <= cockpitView; i += 2)
                     {
                         CChaseCamera cam = CWorld.GetEntity(i) as CChaseCamera;
