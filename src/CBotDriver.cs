@@ -155,11 +155,11 @@ public class CBotDriver: CDriver
     }
     private void TurnWheelsToTarget()
     {
-        TVector3 normal = mGuide.GetPosition() - GetCar().GetPosition();
+        TVector3 toTarget = mGuide.GetPosition() - GetCar().GetPosition();
         // Height is ignored, so steering depends only on the ground-plane direction.
-        normal.mY = 0.0f;
-        mCurrentTargetDistance = normal.Length();
-        TAngle targetAngle = normal.GetAngleXZ();
+        toTarget.mY = 0.0f;
+        mCurrentTargetDistance = toTarget.Length();
+        TAngle targetAngle = toTarget.GetAngleXZ();
         TAngle distAngle = TAngle.GetShortestDistance(GetCar().GetRotation().mYaw, targetAngle);
         float distAngleDeg = distAngle.ToDegrees(false);
 
@@ -191,8 +191,8 @@ public class CBotDriver: CDriver
                     {
                         // Time until contact: 10 units of gap with a closing speed of 5 gives 2
                         // seconds. The enclosing test keeps the divisor above zero.
-                        float rs = (carInfo.mDistance) / (this.mLinearVelocity - carInfo.mSpeed);
-                        if (rs < anticipationSec)
+                        float timeToContact = (carInfo.mDistance) / (this.mLinearVelocity - carInfo.mSpeed);
+                        if (timeToContact < anticipationSec)
                         {
                             answer.mSlowCarAhead = true;
                         }

@@ -223,10 +223,10 @@ public class CBotGuide
             {
                 // The blend factor is the fraction of the duration used; 250 ms into a 1000 ms
                 // change gives 0.25, a quarter of the way across.
-                float o = mLaneChangeTime.ToFloatSeconds() /
+                float blend = mLaneChangeTime.ToFloatSeconds() /
                     mLaneChangeDuration.ToFloatSeconds();
                 mInterpLane = CMathUtils.Lerp(
-                    mSourceLane, mDestLane, o);
+                    mSourceLane, mDestLane, blend);
             }
             else
             {

@@ -63,10 +63,10 @@ public class CChampionshipResultsWindow : CWindow
         CWindow childWindow = GetChild("Slot0" + line);
         if (childWindow != null)
         {
-            CLabel ledRaceCountdownText = childWindow as CLabel;
-            if (ledRaceCountdownText != null)
+            CLabel label = childWindow as CLabel;
+            if (label != null)
             {
-                ledRaceCountdownText.ChangeText(text);
+                label.ChangeText(text);
             }
         }
     }

@@ -113,14 +113,14 @@ public class CCheckPointList
 		int next = 1;
 
 		if (mFirst != null) {
-			CCheckPoint prev = mFirst.GetNext();
+			CCheckPoint cp = mFirst.GetNext();
 		
-			while (prev != null && prev != mFirst) {	
-				if (prev.Intersects(mFirst.GetPos(), pos)) {
-					next = prev.GetIndex() + 1;
-					prev = prev.GetNext();
+			while (cp != null && cp != mFirst) {	
+				if (cp.Intersects(mFirst.GetPos(), pos)) {
+					next = cp.GetIndex() + 1;
+					cp = cp.GetNext();
 				}
-				else prev = null;
+				else cp = null;
 			}
 		}
 

@@ -50,7 +50,7 @@ public class CCurveIndicator
     }
 
     // updates the indicator
-    public void Update( TTime elapsed, float sectorDistance, float sectorLength, int nextsectionIndex, CTrackGuide.ESectionType nextSectionType )
+    public void Update( TTime elapsed, float sectorDistance, float sectorLength, int nextSectionIndex, CTrackGuide.ESectionType nextSectionType )
     {
         // While an arrow is showing no new one can start, and it is hidden once it has been shown
         // for longer than mMaxTime.
@@ -64,7 +64,7 @@ public class CCurveIndicator
             }
         }
         else
-        if ( nextsectionIndex != mLastSectionIndex &&
+        if ( nextSectionIndex != mLastSectionIndex &&
              nextSectionType != CTrackGuide.ESectionType.STRAIGHT &&
              sectorDistance > sectorLength * 0.65f )
         {
@@ -75,7 +75,7 @@ public class CCurveIndicator
             // reset time counter
             mCurrentTime = new TTime();
             // update last section index
-            mLastSectionIndex = nextsectionIndex;
+            mLastSectionIndex = nextSectionIndex;
         }
     }
 

@@ -813,28 +813,28 @@ public class CDriver : CEntity
 		float brakeVal = 0.0f;
 		float trackGuideSpeed = mParams.mTrackGuide.GetSection(GetCurrentSection()).mMaxSpeed;
 		// How much faster the car is going than the section's guide speed.
-		float opponentSpeed = carSpeed - trackGuideSpeed;
+		float overSpeed = carSpeed - trackGuideSpeed;
 		
-		if (opponentSpeed > 0.0f &&
+		if (overSpeed > 0.0f &&
 			GetSplineDistance() < GetSplineDistanceAhead())
 		{
-			brakeVal = opponentSpeed / 15.0f;
+			brakeVal = overSpeed / 15.0f;
 		}
 		else
 		{
-			opponentSpeed = carSpeed - mParams.mTrackGuide.GetSection(GetNextSection()).mMaxSpeed;
+			overSpeed = carSpeed - mParams.mTrackGuide.GetSection(GetNextSection()).mMaxSpeed;
 			
-			if (opponentSpeed > 0.0f)
+			if (overSpeed > 0.0f)
 			{
 				float distanceToEndOfSection = GetSplineDistanceAhead(); 
 				// Seconds until the car reaches the next section at the speed it is above that
 				// section's limit. Under 1.5 s it starts braking early.
-				float time = distanceToEndOfSection / opponentSpeed;
+				float time = distanceToEndOfSection / overSpeed;
 
 				if (time < 1.5f)
 				{
 					// Brake strength scales with the overspeed: 15 units over gives 1.0.
-					brakeVal = opponentSpeed / 15.0f;
+					brakeVal = overSpeed / 15.0f;
 				}
 			}
 		}

@@ -259,12 +259,12 @@ public class CGearBox
 	{
 		if (mCurrentGear > 1)
 		{
-			int currGear = mCurrentGear - 1;
-			float x0 = mGears[currGear].mMaxSpeed;
+			int lowerGear = mCurrentGear - 1;
+			float x0 = mGears[lowerGear].mMaxSpeed;
 			float x1 = 0.0f;
-			if (currGear > 1)
+			if (lowerGear > 1)
 			{
-				x1 = mGears[currGear-1].mMaxSpeed;
+				x1 = mGears[lowerGear-1].mMaxSpeed;
 			}
 			
 			// The threshold is 40% of the way from the max speed seen in the gear below to the max

@@ -318,9 +318,9 @@ public class CHUD
 		}
 	}
 	
-	public void Update(TTime elapsed, float sectorDistance, float sectorLength, int nextsectionIndex, CTrackGuide.ESectionType nextSectionType) {
+	public void Update(TTime elapsed, float sectorDistance, float sectorLength, int nextSectionIndex, CTrackGuide.ESectionType nextSectionType) {
 		if (mCurveIndicator != null) {
-			mCurveIndicator.Update(elapsed, sectorDistance, sectorLength, nextsectionIndex, nextSectionType);
+			mCurveIndicator.Update(elapsed, sectorDistance, sectorLength, nextSectionIndex, nextSectionType);
 		}
 	}
 	

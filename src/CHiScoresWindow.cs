@@ -55,10 +55,10 @@ public class CHiScoresWindow: CWindow
         // by ClearAllLabels and the current profile score show.
         if (numRead > 0)
         {
-            int nextslot = 1;
+            int nextSlot = 1;
             // Slots are numbered from 1, so the loop stops after slot 10; entries beyond numRead
             // are never read even if the array holds more.
-            for (int i = 0; ((i < numRead) && (nextslot <= mNumSlots)); i++)
+            for (int i = 0; ((i < numRead) && (nextSlot <= mNumSlots)); i++)
             {
                 if (scores[i] != null)
                 {
@@ -71,9 +71,9 @@ public class CHiScoresWindow: CWindow
                         // Insert new gamer
                         gamers.Add(gamer, true);
 
-                        SetLabelText(nextslot, scores[i]);
+                        SetLabelText(nextSlot, scores[i]);
 
-                        ++nextslot;
+                        ++nextSlot;
                     }
                 }
             }

@@ -17,8 +17,8 @@ public class CHumanDriver : CDriver
     {
         // Vertical HUD offset, zero unless split screen; the first player's HUD moves up and the
         // second player's moves down.
-        float m;
-        m = 0.0f;
+        float hudOffsetY;
+        hudOffsetY = 0.0f;
         mSteeringInc = 0.0f;
         mSpeedInMPH = COptionsMenu.GetSpeedIsMPH();
         mMaxSteeringSpeed = ( GetCar().GetParams().mData.mSteeringSensitivity );
@@ -27,15 +27,15 @@ public class CHumanDriver : CDriver
         mHUDWindowName = splitScreen ? "SplitScreenRaceWindow" : "RaceWindow";
         // The second split-screen player gets HUD element names with a "2" suffix, so both HUDs
         // can exist at once.
-        string hud = splitScreen && !primaryController ? "2" : "";
+        string hudSuffix = splitScreen && !primaryController ? "2" : "";
         if ( splitScreen )
         {
           // With a 720 pixel high screen the offset is -150 for the primary controller and +200
           // for the other one.
-          if ( primaryController ) m = -CEngine.GetScreenHeight() / 4.8f;
-                            else m = +CEngine.GetScreenHeight() / 3.6f;
+          if ( primaryController ) hudOffsetY = -CEngine.GetScreenHeight() / 4.8f;
+                            else hudOffsetY = +CEngine.GetScreenHeight() / 3.6f;
         }
-        mHud = new CHUD( param.mMaxLaps, param.mNumDrivers, param.mStartPos, mHUDWindowName, param.mTrackMinimapName, hud, m );
+        mHud = new CHUD( param.mMaxLaps, param.mNumDrivers, param.mStartPos, mHUDWindowName, param.mTrackMinimapName, hudSuffix, hudOffsetY );
         CCar.TParams carParams = GetCar().GetParams();
         mSpline = carParams.mSpline;
         mTrackGuide = param.mTrackGuide;

@@ -73,7 +73,7 @@ public class CPodium
         // note the order here - the camera looks out from the podium for the 3 ranking positions;
         // real order is as follows: 0(top), 1 (left), 2 (right) -- _not_ 0 (left), 1 (middle), 2 (right) as expected
         TVector3[] offset = { new TVector3(0.0f, 1.0f, 0.0f), new TVector3( -1.2f, 0.7f, 0.0f), new TVector3( 1.2f, 0.4f, 0.0f ) };
-        AvatarAnimationPreset[] animIndex = { AvatarAnimationPreset.Celebrate, AvatarAnimationPreset.Wave, AvatarAnimationPreset.Clap };
+        AvatarAnimationPreset[] animations = { AvatarAnimationPreset.Celebrate, AvatarAnimationPreset.Wave, AvatarAnimationPreset.Clap };
 
         avatar.SetPosition(offset[ index ] + mCenter);
         avatar.SetRotation(new TAngle3(180.0f, 0.0f, 0.0f, true));
@@ -84,7 +84,7 @@ public class CPodium
         avatar.ClearAnimationCache();
 
 
-        avatar.PlayDefaultAnimation( animIndex[ index ] );
+        avatar.PlayDefaultAnimation( animations[ index ] );
 
 
         mAvatars.Add(avatar);

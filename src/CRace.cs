@@ -602,7 +602,7 @@ public class CRace
         CWorld.AddEntity(new CFreeCamera((int)EEntityId.FREE_CAMERA, (int)ECameraId.FREE, mSplineList.Get(0).GetStartPoint() + new TVector3(20.0f, 5.0f, -20.0f), CReader.First()));
 
         // always two chase cameras and one front camera per player
-        TAngle lookAngle = new TVector3(-1.0f, 1.0f, 1.0f).GetAngleXZ();
+        TAngle sunAngle = new TVector3(-1.0f, 1.0f, 1.0f).GetAngleXZ();
         int playerCount = splitScreen ? 2 : 1;
 
         for (int i = 0; i < playerCount; ++i)
@@ -610,7 +610,7 @@ public class CRace
             CCar car = (i == 0 ? mFirstHumanCar : mSecondHumanCar);
             if (car != null)
             {
-                CShader chaseShader = null;
+                CShader bloomShader = null;
 
                 CChaseCamera.EViewport viewport = CChaseCamera.EViewport.FULLSCREEN;
                 if (splitScreen)
@@ -624,24 +624,24 @@ public class CRace
                 // Camera ids are offset by the player index: 1 and 2 are near chase, 3 and 4 are
                 // far chase, 5 and 6 are front, and 7 and 8 are intro. The chase distances are
                 // lengthened by the car's length.
-                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_NEAR + i, (int)ECameraId.CHASE_NEAR + i, recordChaseNear, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_NEAR + i, (int)ECameraId.CHASE_NEAR + i, recordChaseNear, sunAngle, bloomShader, viewport));
 
                 // far chase-cam
                 CCameraDatabase.TRecord recordChaseFar = db.GetRecord("ChaseFar");
                 recordChaseFar.mDistance += car.GetParams().mData.mLength;
                 recordChaseFar.mReverseDistance += car.GetParams().mData.mLength;
-                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_FAR + i, (int)ECameraId.CHASE_FAR + i, recordChaseFar, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.CHASE_CAMERA_FAR + i, (int)ECameraId.CHASE_FAR + i, recordChaseFar, sunAngle, bloomShader, viewport));
 
                 // front cam
                 CCameraDatabase.TRecord recordFront = db.GetRecord("Front");
-                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.FIRST_PERSON_CAMERA + i, (int)ECameraId.FIRST_PERSON + i, recordFront, lookAngle, chaseShader, viewport));
+                CWorld.AddEntity(new CChaseCamera(car, (int)EEntityId.FIRST_PERSON_CAMERA + i, (int)ECameraId.FIRST_PERSON + i, recordFront, sunAngle, bloomShader, viewport));
 
                 // intro orbital cam
                 CCameraDatabase.TRecord recordIntro = db.GetRecord("Intro");
                 recordIntro.mDistance += car.GetParams().mData.mLength;
                 recordIntro.mReverseDistance += car.GetParams().mData.mLength;
                 TVector3 target = car.GetPosition() + new TVector3(0.0f, 1.4f, 0.0f);
-                CWorld.AddEntity(new CIntroCamera((int)EEntityId.INTRO_CAMERA + i, (int)ECameraId.INTRO + i, target, recordIntro, car.GetRotation().mYaw, lookAngle, chaseShader, 9));                
+                CWorld.AddEntity(new CIntroCamera((int)EEntityId.INTRO_CAMERA + i, (int)ECameraId.INTRO + i, target, recordIntro, car.GetRotation().mYaw, sunAngle, bloomShader, 9));                
             }
         }
 

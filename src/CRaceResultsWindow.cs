@@ -76,31 +76,31 @@ public class CRaceResultsWindow : CWindow
   /// </summary>
   private string BuildResultString (int driverIndex, CDriver driver, CDriver winner, int points)
   {
-    int cs, seg, ms;
+    int min, sec, ms;
     string timeStr = "+";
     TTime time;
 
     if (driver == winner)
     {
       time = driver.GetTotalRaceTime ();
-      time.GetAsStopWatch (out cs, out seg, out ms);
+      time.GetAsStopWatch (out min, out sec, out ms);
       timeStr = " ";
     }
     else
     {
       time = driver.GetTotalRaceTime() - winner.GetTotalRaceTime ();
-      time.GetAsStopWatch (out cs, out seg, out ms);
+      time.GetAsStopWatch (out min, out sec, out ms);
     }
 
     // Time is not critical, but it should never be more than 2 digits
-    cs = CMathUtils.Clamp (cs, 0, 99);
+    min = CMathUtils.Clamp (min, 0, 99);
 
     // A negative points value selects the layout without the points column.
     if (points < 0)
       return string.Format ("{0,1:D}   {1,-20}    {2}{3:D2}:{4:D2}.{5:D3}",
-                            driverIndex, driver.GetName (), timeStr, cs, seg, ms);
+                            driverIndex, driver.GetName (), timeStr, min, sec, ms);
     else
       return string.Format ("{0,1:D}   {1,-20}    {2}{3:D2}:{4:D2}.{5:D3}  {6,5:D}",
-                             driverIndex, driver.GetName (), timeStr, cs, seg, ms, points);
+                             driverIndex, driver.GetName (), timeStr, min, sec, ms, points);
   }
 }

@@ -107,12 +107,12 @@ public class CSessionEventHandler : ISessionEventHandler
         }
 
         // Only players who had a remote driver attached are removed from the race.
-        CRemoteDriver remoteDrivr = player.FindMessageReceiver<CRemoteDriver>();
+        CRemoteDriver remoteDriver = player.FindMessageReceiver<CRemoteDriver>();
 
-        if (remoteDrivr != null)
+        if (remoteDriver != null)
         {
-            player.RemoveMessageReceiver(remoteDrivr);
-            CRaceWindow.RemoveRaceDriver(remoteDrivr);
+            player.RemoveMessageReceiver(remoteDriver);
+            CRaceWindow.RemoveRaceDriver(remoteDriver);
         }
     }
 

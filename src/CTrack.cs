@@ -226,10 +226,9 @@ public class CTrack
 		bool prevLeftMeshPosValid = false;
 		bool prevRightMeshPosValid = false;
 
-		// Despite the name, this is compared with a plain length, not a squared one. A wall piece
-		// is placed only once the wall point has moved more than the wall length plus 0.05, so
-		// pieces never overlap.
-		float minMeshPosLenSqr = mWallParam.mMaxEdgeLength + deltaLenDiff;
+		// A wall piece is placed only once the wall point has moved more than the wall length
+		// plus 0.05, so pieces never overlap.
+		float minMeshPosLen = mWallParam.mMaxEdgeLength + deltaLenDiff;
 
 		// Create arrays for mesh instancing
 		CArray<TVector3> meshPos = new CArray<TVector3>();
@@ -251,14 +250,14 @@ public class CTrack
             
             splineDistance += deltaLen;
 
-            TVector3 dummy = new TVector3();
+            TVector3 elevationPos = new TVector3();
 
 			if (trackParam.mElevationSpline != null)
 			{
 				// The elevation spline stores height in Z, and its sample is read further down
-				// through dummy.mZ. Without an elevation spline dummy stays a zero vector, but it
-				// is only read when the spline exists.
-				trackParam.mElevationSpline.GetPoint( ref lineSeg, ref lineDist, out dummy, out up, out right );
+				// through elevationPos.mZ. Without an elevation spline elevationPos stays a zero
+				// vector, but it is only read when the spline exists.
+				trackParam.mElevationSpline.GetPoint( ref lineSeg, ref lineDist, out elevationPos, out up, out right );
 			}
             lineDist += deltaLen;
 
@@ -275,7 +274,7 @@ public class CTrack
 					leftMeshPos.mY = trackParam.mTerrain.GetHeightAtPoint( leftMeshPos );
                 else if (trackParam.mElevationSpline != null)
                 {
-                    leftMeshPos.mY = dummy.mZ;
+                    leftMeshPos.mY = elevationPos.mZ;
                 }
 				// Check edge length from previous position
 				validMeshPos = false;
@@ -284,7 +283,7 @@ public class CTrack
 				if( prevLeftMeshPosValid )
 				{
 					TVector3 meshDir = leftMeshPos - prevLeftMeshPos;
-					validMeshPos = ( meshDir.Length() > minMeshPosLenSqr );
+					validMeshPos = ( meshDir.Length() > minMeshPosLen );
 
 					if( validMeshPos )
 					{
@@ -318,7 +317,7 @@ public class CTrack
 					rightMeshPos.mY = trackParam.mTerrain.GetHeightAtPoint( rightMeshPos );
                 else if (trackParam.mElevationSpline != null)
 				{
-					rightMeshPos.mY = dummy.mZ;
+					rightMeshPos.mY = elevationPos.mZ;
 				}
 
 				// Check edge length from previous position
@@ -326,7 +325,7 @@ public class CTrack
 				if( prevRightMeshPosValid )
 				{
 					TVector3 meshDir = rightMeshPos - prevRightMeshPos;
-					validMeshPos = ( meshDir.Length() > minMeshPosLenSqr );
+					validMeshPos = ( meshDir.Length() > minMeshPosLen );
 
 					if( validMeshPos )
 					{
@@ -422,7 +421,7 @@ public class CTrack
 	{
 		// Pass 0 collects left-side signs (flag 1) and pass 1 collects right-side signs (flag 2).
 		// Each pass uses its own model, with the suffix "2" on the second pass.
-		for( int left = 0; left < 2; ++left )
+		for( int side = 0; side < 2; ++side )
 		{
 			// Create arrays for mesh instancing
 			CArray<TVector3> meshPos = new CArray<TVector3>();
@@ -430,7 +429,7 @@ public class CTrack
 
 			for( int i = 0, size = wallPos.Size(); i < size; ++i )
 			{
-				if( curveOutside.Get( i ) == left + 1 )
+				if( curveOutside.Get( i ) == side + 1 )
 				{
 					// Add this edge to mesh
 					meshPos.Add( wallPos.Get( i ) );
@@ -440,7 +439,7 @@ public class CTrack
 			// No batch is created for a side with no curve signs.
 			if( meshPos.Size() > 0 )
 			{
-                string nr = left == 0 ? "" : "2";
+                string nr = side == 0 ? "" : "2";
 				CEditMesh gfxCurveSignMesh = scene.CreateMeshBatch( "tracks\\stadium\\curvesign" + nr, meshPos, meshRot, null, false, null, 0.0f );
 
 				gfxCurveSignMesh.SetShader( "shaders\\Stadium", "Stadium" );
@@ -566,7 +565,7 @@ public class CTrack
 
 			TVector3 pos;
 			TVector3 normal;
-			TVector3 dummy;
+			TVector3 elevationPos;
 			TVector3 right;
 
 			// Without an elevation spline, columns keep the road spline point's height.
@@ -576,18 +575,18 @@ public class CTrack
 
 			lineDist += spacing;
 
-			dummy = new TVector3();
+			elevationPos = new TVector3();
 
 			if (mElevationSpline != null)
 			{
 				TVector3 up;
 				TVector3 dummy2;
 
-				mElevationSpline.GetPoint( ref splineSection, ref splineDistance, out dummy, out up, out dummy2 );
+				mElevationSpline.GetPoint( ref splineSection, ref splineDistance, out elevationPos, out up, out dummy2 );
 
 				// The verticalOffset lowers columns below the elevation height. The caller passes
 				// half the road thickness.
-				pos.mY = dummy.mZ - verticalOffset;
+				pos.mY = elevationPos.mZ - verticalOffset;
                 splineDistance += spacing;
             }
 

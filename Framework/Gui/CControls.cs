@@ -107,9 +107,9 @@ namespace Framework.Gui
 
         public override void OnAccept()
         {
-            bool window = GetFocusedChild() == null;
+            bool acceptsWindow = GetFocusedChild() == null;
             base.OnAccept();
-            if (window && mDialogCallback != null) {
+            if (acceptsWindow && mDialogCallback != null) {
                 mDialogCallback(EResult.ACCEPTED);
             }
         }

@@ -35,7 +35,7 @@ namespace AvatarRacedrome
         protected override void OnReadNode()
         {
             TRecord data = new TRecord();
-            string instance = base.GetStringAttrib("Name");
+            string name = base.GetStringAttrib("Name");
             // Swing defaults to false when the attribute is missing.
             data.mSwing = base.GetBoolAttrib("Swing", false);
             data.mDistance = base.GetFloatAttrib("Distance");
@@ -44,7 +44,7 @@ namespace AvatarRacedrome
             data.mNearPlane = base.GetFloatAttrib("NearPlane");
             data.mFarPlane = base.GetFloatAttrib("FarPlane");
             data.mFov = base.GetFloatAttrib("FOV");
-            mDB.Add(instance, data);
+            mDB.Add(name, data);
         }
 
         public TRecord GetRecord(string key)

@@ -126,22 +126,22 @@ namespace AvatarRacedrome
             mModel.SetRotation(new TAngle3(startRot, TAngle.Zero(), TAngle.Zero()));
 
             // setup the car physic
-            CBody.TParams p;
-            p.mShape = CBody.EShape.Sphere;
+            CBody.TParams bodyParams;
+            bodyParams.mShape = CBody.EShape.Sphere;
             // The body is a sphere sized from the car's width, height and length. Mass is fixed at
             // 1, so force values in the data act directly as accelerations.
-            p.mSize = new TVector3(param.mData.mWidth, param.mData.mHeight, param.mData.mLength);
-            p.mPivotOffset = param.mData.mPivotOffset;
-            p.mMass = 1.0f;
-            p.mLinearDrag = param.mData.mLinearDrag;
-            p.mAngularDrag = param.mData.mAngularDrag;
-            p.mRestitution = 0.0f; // bounciness with other objects
-            p.mFriction = 0.2f; // force in tangential direction of the contact
+            bodyParams.mSize = new TVector3(param.mData.mWidth, param.mData.mHeight, param.mData.mLength);
+            bodyParams.mPivotOffset = param.mData.mPivotOffset;
+            bodyParams.mMass = 1.0f;
+            bodyParams.mLinearDrag = param.mData.mLinearDrag;
+            bodyParams.mAngularDrag = param.mData.mAngularDrag;
+            bodyParams.mRestitution = 0.0f; // bounciness with other objects
+            bodyParams.mFriction = 0.2f; // force in tangential direction of the contact
 
             // create physic body
             if (mParams.mPhysics)
             {
-                mBody = Framework.Phys.CEngine.CreateBody(p, startPos, startRot);
+                mBody = Framework.Phys.CEngine.CreateBody(bodyParams, startPos, startRot);
                 mBody.SetCollisionCallback(OnCollision);
             }
 
@@ -736,11 +736,10 @@ namespace AvatarRacedrome
             drivenDist *= mReversing ? -1.0f : 1.0f;
 
             // calculate circum
-            float wheelDiam = CMathUtils.TwoPi() * mParams.mData.mWheelRadius;
+            float wheelCircum = CMathUtils.TwoPi() * mParams.mData.mWheelRadius;
 
-            // Rotation angle is distance / circumference * 360. The variable named wheelDiam holds
-            // the circumference 2*pi*r.
-            TAngle drivenAngle = new TAngle(drivenDist * 360.0f / wheelDiam, true);
+            // Rotation angle is distance / circumference * 360.
+            TAngle drivenAngle = new TAngle(drivenDist * 360.0f / wheelCircum, true);
 
             // satisfy wheel orientation with respect to steering angle and traversed distance
             TAngle steerAngle = GetMaxSteeringAngle().GetScaled(-mSteering);
@@ -795,9 +794,9 @@ namespace AvatarRacedrome
 
         private void UpdateBrakeSound()
         {
-            const float breakKMHVelocity = 30.0f;
+            const float brakeFullVolumeVelocity = 30.0f;
 
-            float velocityScale = CMathUtils.Clamp(mLinearVelocity / breakKMHVelocity, 0.0f, 1.0f);
+            float velocityScale = CMathUtils.Clamp(mLinearVelocity / brakeFullVolumeVelocity, 0.0f, 1.0f);
             // Brake skid volume rises with speed, reaching full at 30 (in the same units as
             // mLinearVelocity). It is silent in reverse and below 0.2 so that light braking makes
             // no sound, unless the grip code plays it for a drift.
