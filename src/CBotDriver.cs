@@ -135,7 +135,7 @@ public class CBotDriver: CDriver
         }
         else
         {
-            // With no danger the bot sometimes moves to LANE1; lower skill makes this more likely,
+            // With no danger the bot sometimes moves to the overtaking lane; lower skill makes this more likely,
             // see TimeToMakeMistake.
             mGuide.SetLane((TimeToMakeMistake() == true ? CBotGuide.ELane.OVERTAKING : CBotGuide.ELane.CURRENT));
         }
@@ -181,7 +181,7 @@ public class CBotDriver: CDriver
             {
                 CDriver.TCarInfo carInfo;
                 GetNearbyCar(i, out carInfo);
-                float ang = (float)carInfo.mAngle.ToDegrees(false);
+                float ang = carInfo.mAngle.ToDegrees(false);
 
                 //Close and in our lane?
                 if (ang < 15.0f && carInfo.mSineLen < 4f)

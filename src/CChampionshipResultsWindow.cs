@@ -19,14 +19,14 @@ public class CChampionshipResultsWindow : CWindow
 	//===========================================================================================
 	//===========================================================================================
     public CChampionshipResultsWindow(string name, Rectangle rect, int renderOrder) : 
-    base(name, rect, CEngine.GetScene((int)(ESceneId.MAIN)), renderOrder, true)
+    base(name, rect, CEngine.GetScene((int)ESceneId.MAIN), renderOrder, true)
 	{
 	}
 
 
     //===========================================================================================
     //===========================================================================================
-    public new static CWindow Create(string name, Rectangle rect, int renderOrder)
+    public static CWindow Create(string name, Rectangle rect, int renderOrder)
     {
         return new CChampionshipResultsWindow(name, rect, renderOrder);
     }
@@ -152,10 +152,8 @@ public class CChampionshipResultsWindow : CWindow
 
         // Minutes are padded to 3 digits and milliseconds to 3. For example, a 1.5 s gap prints
         // "+000:01.500".
-        string result = string.Format("{0,1:D}   {1,-20}     {2}{3:D3}:{4:D2}.{5:D3}",
+        return string.Format("{0,1:D}   {1,-20}     {2}{3:D3}:{4:D2}.{5:D3}",
                                       position, name, diff, min, sec, ms);
-
-        return result;
     }
 
     //===========================================================================================

@@ -96,7 +96,7 @@ public class CChampionshipWindow : CWindow
 		SetupRaceParams();
 
 		// Make available cars also for championship mode
-		CArray<String> cars = CDatabaseManager.GetCategoryDB().GetAvailableCars((category).ToString());
+		CArray<String> cars = CDatabaseManager.GetCategoryDB().GetAvailableCars(category.ToString());
 		CCarSetupWindow.SetAvailableCars("CarSetupWindow", cars);
 
 		// Update pieces of the preview windows

@@ -772,8 +772,7 @@ public class CDriver : CEntity
 	//---------------------
 	protected virtual CBotGuide.TStateData GetBotGuideState()
 	{
-		CBotGuide.TStateData empty = new CBotGuide.TStateData();
-		return empty;
+		return new CBotGuide.TStateData();
 	}
 	
 	//---------------------------

@@ -151,14 +151,12 @@ public class CDriverDatabase : CXmlFile
         
         mDB.BeginEnumeration();
         int count = 0;
-        int index = 0;
         while (mDB.Enumerate(ref record))
         {
             if (record.mCategory == category)
             {
                 count++;
             }
-            index++;
         }
 
 		return count;

@@ -133,7 +133,7 @@ public class CHUD
 		if (mWrongWaySprite != null) {
 			// The sign is centred by these divisors on neither axis: x divides the free width by
 			// 3.5 and y the free height by 3, then y is offset by curveSignOffsY.
-			float x = (float)(CEngine.GetScreenWidth() - mWrongWaySprite.GetTextureWidth()) / 3.5f;
+			float x = (CEngine.GetScreenWidth() - mWrongWaySprite.GetTextureWidth()) / 3.5f;
 			float y = (CEngine.GetScreenHeight() - mWrongWaySprite.GetTextureHeight()) / 3;
 			mWrongWaySprite.SetPosition(x, y + curveSignOffsY, 0);
 			mWrongWaySprite.SetColor(new TColor(1, 1, 1, 0.6f));
@@ -144,7 +144,7 @@ public class CHUD
 		mCheckeredFlag = scene.CreateSprite("gui\\textures\\CheckeredFlag");
 
 		if (mCheckeredFlag != null) {
-			float x = (float)(CEngine.GetScreenWidth() - mCheckeredFlag.GetTextureWidth()) / 2.0f;
+			float x = (CEngine.GetScreenWidth() - mCheckeredFlag.GetTextureWidth()) / 2.0f;
 			float y = (CEngine.GetScreenHeight() - mCheckeredFlag.GetTextureHeight()) / 2;
 			mCheckeredFlag.SetPosition(x, y, 0);
 			mCheckeredFlag.SetColor(new TColor(1, 1, 1, 0.8f));

@@ -21,7 +21,7 @@ public class CHumanDriver : CDriver
         hudOffsetY = 0.0f;
         mSteeringInc = 0.0f;
         mSpeedInMPH = COptionsMenu.GetSpeedIsMPH();
-        mMaxSteeringSpeed = ( GetCar().GetParams().mData.mSteeringSensitivity );
+        mMaxSteeringSpeed = GetCar().GetParams().mData.mSteeringSensitivity;
         mPrimaryController = primaryController;
         mUpdateCount = 0;
         mHUDWindowName = splitScreen ? "SplitScreenRaceWindow" : "RaceWindow";
@@ -36,8 +36,7 @@ public class CHumanDriver : CDriver
                             else hudOffsetY = +CEngine.GetScreenHeight() / 3.6f;
         }
         mHud = new CHUD( param.mMaxLaps, param.mNumDrivers, param.mStartPos, mHUDWindowName, param.mTrackMinimapName, hudSuffix, hudOffsetY );
-        CCar.TParams carParams = GetCar().GetParams();
-        mSpline = carParams.mSpline;
+        mSpline = GetCar().GetParams().mSpline;
         mTrackGuide = param.mTrackGuide;
         mWrongWayCounter = 0;
 

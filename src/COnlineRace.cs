@@ -54,8 +54,7 @@ public class COnlineRace : CRace, IMessageReceiver
             CPlayer player = CSession.Global().GetPlayer(p);
             if (player != null)
             {
-                bool isLocal = player.IsLocal();
-                if (isLocal)
+                if (player.IsLocal())
                 {
                     CreateHumanDriver(p, numPlayers - p, param, trackGuide, laneOffs, row, player.GetName());
                 }
@@ -196,7 +195,7 @@ public class COnlineRace : CRace, IMessageReceiver
         bool allReady = true;
 
         int numDrivers = GetNumDrivers();
-        for (int d = 0; d < numDrivers && allReady != false; d++)
+        for (int d = 0; d < numDrivers && allReady; d++)
         {
             CDriver driver = GetDriver(d);
             if (driver.IsRemote())

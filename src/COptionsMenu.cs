@@ -77,11 +77,11 @@ public class COptionsMenu : CWindow {
     /// Spinner steps map to tenths, so a value of 7 sets the FX group to 0.7.
     /// </summary>
     void OnSoundVolumeChanged(int value) {
-        CAudioEngine.SetGroupVolume("FX", (float)value / 10.0f);
+        CAudioEngine.SetGroupVolume("FX", value / 10.0f);
     }
     void OnMusicVolumeChanged(int value) {
         // Clamped to 0..1, so a value of 12 still plays music at full volume.
-        float v = CMathUtils.Clamp((float)value / 10.0f, 0.0f, 1.0f);
+        float v = CMathUtils.Clamp(value / 10.0f, 0.0f, 1.0f);
         CMusicPlayer.Global().SetVolume(v);
     }
 

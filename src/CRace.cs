@@ -1221,7 +1221,7 @@ public class CRace
         // The loop stops as soon as one unfinished human blocks the finish. The list is sorted, so
         // finished drivers come first and numFinished is counted before any unfinished human is
         // reached.
-        for (int i = 0; i < numDrivers && finish != false; i++) {
+        for (int i = 0; i < numDrivers && finish; i++) {
             CDriver driver = mDrivers.Get(i);
             if (driver.GetState() == CDriver.EState.FINISHED) {
                 numFinished++;
@@ -1511,7 +1511,7 @@ public class CRace
         bool mightRewind = true;
         // Rewinding stops at the first driver whose buffer is exhausted. Drivers after it in the
         // list do not rewind this frame.
-        for (int i = 0; i < mDrivers.Size() && mightRewind != false; i++) {
+        for (int i = 0; i < mDrivers.Size() && mightRewind; i++) {
             CDriver driver = mDrivers.Get(i);
             mightRewind = driver.RewindOneFrame();
         }

@@ -104,7 +104,7 @@ public class CRacePreviewMenu : CWindow {
                 if (revWin.CanGetFocus()) {
                     CSpinner revSpin = revWin.GetChild("ReverseTrackSpinner") as CSpinner;
                     if (revSpin != null) {
-                        race.mReverseTrack = (revSpin.GetValue() == 1) ? true : false;
+                        race.mReverseTrack = (revSpin.GetValue() == 1);
                     }
                 }
             }

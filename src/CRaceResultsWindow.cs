@@ -21,7 +21,7 @@ public class CRaceResultsWindow : CWindow
   {
   }
 
-  public static new CWindow Create (string name, Rectangle rect, int renderOrder)
+  public static CWindow Create (string name, Rectangle rect, int renderOrder)
   {
     return (new CRaceResultsWindow (name, rect, renderOrder));
   }

@@ -612,7 +612,7 @@ public class CRaceWindow : CWindow, IMessageReceiver
         CReader.First().EnableMouseCentering(enable);
 
         // The second reader is enabled only in split screen, and gets both groups, while the first
-        // reader gets only GROUP2.
+        // reader gets only the GAME group.
         if (mRaceParams.mType == CRace.EType.SPLITSCREEN)
         {
             CReader.Second().EnableGroup(TAction.EGroup.MENU, enable);

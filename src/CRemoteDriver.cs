@@ -25,8 +25,6 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 	public CRemoteDriver(int entityId, TParams param)
 		: base(entityId, param)
 	{
-		CCar.TParams carParams = GetCar().GetParams();
-		
 		mReadyToRace = false;
 		mPacketReceived = false;
 		
@@ -149,9 +147,7 @@ public class CRemoteDriver : CDriver, IMessageReceiver
 		if (msg != null)
 		{
 			TVector3 currPos = GetCar().GetPosition();
-			TVector3 nextPos;
-			TVector2 nextPos2d = msg.GetPosition();
-			nextPos = nextPos2d.ToVector3XZ();
+			TVector3 nextPos = msg.GetPosition().ToVector3XZ();
 			
 			TAngle currYaw = GetCar().GetRotation().mYaw;
 			TAngle nextYaw = msg.GetRotation();

@@ -171,8 +171,8 @@ public class CSessionsWindow : CWindow
 			param.mXboxLive		= mLiveSession;	
 			// The page size doubles as the player limit for a session created here.
 			param.mMaxPlayers	= mLinesPerPage;
-			param.mLatency		= new TTime(mLiveSession ? 0 : 0);
-			param.mPacketLoss	= mLiveSession ? 0.0f : 0.0f;
+			param.mLatency		= new TTime(0);
+			param.mPacketLoss	= 0.0f;
 			
 			CSession.Global().Create(param);
 			OpenLobbyWindow();

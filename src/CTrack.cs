@@ -466,12 +466,12 @@ public class CTrack
 		// Determine number of segments
 		mSegmentCounter = CMathUtils.Ceiling( mWallParam.mSpline.GetTotalLength() / maxSegmentLen );
 
-		maxSegmentLen = mWallParam.mSpline.GetTotalLength() / (float)mSegmentCounter;
+		maxSegmentLen = mWallParam.mSpline.GetTotalLength() / mSegmentCounter;
 
 		mEdgeLen = 1.0f;
 		// Each segment is split into edges of at most 1 unit. For 18.57 that gives 19 edges of
 		// about 0.977 units.
-		mSegmentEdges = (int)CMathUtils.Ceiling( maxSegmentLen / mEdgeLen );
+		mSegmentEdges = CMathUtils.Ceiling( maxSegmentLen / mEdgeLen );
 		mEdgeLen = maxSegmentLen / mSegmentEdges;
 
 		// Each body is a closed strip: the inner edge runs forward through the first half of the

@@ -292,9 +292,9 @@ public class Game1 : Game
 
     private void ActiveUpdate(TTime elapsed)
     {
-        // Both branches give 1, so each frame runs exactly one input and GUI pass over the full
+        // One iteration, so each frame runs exactly one input and GUI pass over the full
         // elapsed time.
-        int numIter = CPlatform.IsXbox() ? 1 : 1;
+        int numIter = 1;
         elapsed /= numIter;
         for (int i = 0; i < numIter; i++) {
             CReader.First().Poll();

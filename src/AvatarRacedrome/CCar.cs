@@ -153,8 +153,8 @@ namespace AvatarRacedrome
             mThrottle = mBrake = mSteering = 0.0f;
             // Steering angles are stored in degrees. The threshold is converted from km/h to m/s
             // so it can be compared with mLinearVelocity.
-            mMaxSteeringAngle = new TAngle((float)param.mData.mMaxSteeringAngle, true);
-            mMinSteeringAngle = new TAngle((float)param.mData.mMinSteeringAngle, true);
+            mMaxSteeringAngle = new TAngle(param.mData.mMaxSteeringAngle, true);
+            mMinSteeringAngle = new TAngle(param.mData.mMinSteeringAngle, true);
             mSteeringAngleThreshold = CMathUtils.KMHToMetersPerSecond(param.mData.mSteeringAngleThresholdKMH);
             mReversing = false;
             mTraction = 1.0f;
@@ -940,7 +940,7 @@ namespace AvatarRacedrome
         private void UpdateParticleEmitters(TTime elapsed, TVector3 carDir, bool skidding)
         {
             // Smoke is emitted off road above 4 m/s, or whenever skidding is set.
-            bool emit = mOffRoad && mLinearVelocity > 4.0f ? true : skidding;
+            bool emit = (mOffRoad && mLinearVelocity > 4.0f) || skidding;
 
             // emit smoke particles
             mSmokeEmitter.Enable(emit);
