@@ -135,8 +135,8 @@ public class CBotDriver: CDriver
         }
         else
         {
-            // With no danger the bot sometimes moves to the overtaking lane; lower skill makes this more likely,
-            // see TimeToMakeMistake.
+            // With no danger the bot sometimes moves to the overtaking lane; lower skill makes this
+            // more likely, see TimeToMakeMistake.
             mGuide.SetLane((TimeToMakeMistake() == true ? CBotGuide.ELane.OVERTAKING : CBotGuide.ELane.CURRENT));
         }
     }

@@ -834,7 +834,6 @@ public class CRace
             }
 
             // visible batch
-            scene = CEngine.GetScene((int)ESceneId.MAIN);
             CEditMesh batch = scene.CreateMeshBatch(record.mModel, points, angles, record.mMultipleInstances ? sizeScales : null, false /* shadow caster */, null, 0.0f);
             batch.SetShader(@"shaders\Trees", "Lit");            
             batch.GetShader(0).EnableAlphaTest(true);
